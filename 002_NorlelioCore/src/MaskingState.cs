@@ -1,0 +1,19 @@
+namespace Norlelio.Core;
+
+/// <summary>
+/// Obfuscation enforced through the SYSTEM dome (ADR-123): core-owned like
+/// the ADR-30 guard — held across <c>Connection.Reset</c>, honored by the
+/// reconnect-on-save pass. The wire vocabulary is the two forcing words
+/// (<c>FORCED_ON</c>, <c>FORCED_OFF</c>, ADR-15 open enum).
+/// </summary>
+public enum MaskingState
+{
+    /// <summary>«Авто» — normal behaviour, no guard.</summary>
+    Free,
+
+    /// <summary>
+    /// These two members carry the wire words FORCED_ON and FORCED_OFF; Free has no forcing word.
+    /// </summary>
+    ForcedOn,
+    ForcedOff,
+}

@@ -1,0 +1,16 @@
+namespace Norlelio.Core;
+
+/// <summary>
+///     The operator's three-point server load vocabulary (ADR-37), shown only in
+///     Advanced and carried in the support packet (ADR-34). Below the loadable
+///     threshold the operator sends <c>NULL</c>.
+/// </summary>
+public enum NodeLoad
+{
+    /// <summary>
+    /// No member stands for the operator's NULL, so its absence must be carried outside this enum.
+    /// </summary>
+    Normal,
+    High,
+    Down,
+}

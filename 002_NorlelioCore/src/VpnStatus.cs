@@ -1,0 +1,20 @@
+namespace Norlelio.Core;
+
+/// <summary>VPN connection status (ADR-20).</summary>
+public enum VpnStatus
+{
+    /// <summary>
+    /// This is the default value, so an unset status reads as disconnected.
+    /// </summary>
+    Disconnected,
+    Connecting,
+    Connected,
+
+    /// <summary>
+    /// Reachable but combat-loaded, or flapping inside the incubation window
+    /// (ADR-53): the host shows orange WITHOUT abandoning the tunnel.
+    /// </summary>
+    Unstable,
+
+    Disconnecting,
+}
