@@ -12,15 +12,3 @@ public enum AccessLevel
 	Free,
 	Paid,
 }
-
-/// <summary>
-/// Whether the bypass is forced on.
-/// </summary>
-public enum BypassState
-{
-	/// <summary>Bypass not forced.</summary>
-	Free,
-
-	/// <summary>Bypass forced on.</summary>
-	ForcedOn
-}

@@ -17,9 +17,9 @@ public sealed record AccountState
     public int MaxDevices { get; init; }
     public long TrafficTotal { get; init; }
     public string AccessKey { get; init; } = string.Empty;
-    public IReadOnlyList<VpnNode> Nodes { get; init; } = [];
-    public string BypassRangesHash { get; init; } = string.Empty;
-    public bool? BypassEnabled { get; init; }
+    public IReadOnlyList<VpnNode> Nodes { get; set; } = [];
+    public string? BypassRangesHash { get; set; }
+    public bool? BypassEnabled { get; set; }
 
     //<summary>
     //Меню подключения: первый пункт «Авто» с ключом учётки, затем узлы.

@@ -1,6 +1,6 @@
 namespace Norlelio.Core;
 
-public sealed class ApiException(string message, string code, int statusCode) : Exception(message)
+public sealed class ApiException(string message, string code, int statusCode = 0) : Exception(message)
 {
     public string Code { get; } = code;
     public int StatusCode { get; } = statusCode;

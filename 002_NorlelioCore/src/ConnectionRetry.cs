@@ -3,17 +3,6 @@ using Norlelio.Core.L10n;
 namespace Norlelio.Core;
 
 /// <summary>
-/// Какой баннер показывать, пока соединение тянет.
-/// </summary>
-public enum BannerKind
-{
-    None,
-    NoNetwork,
-    Reconnecting,
-    TlsError,
-}
-
-/// <summary>
 /// Повторная связь с сервером при обрыве: учёт попыток и провалов, после которых показан баннер,
 /// плюс фраза для него. Задержку до следующей попытки отдаёт <see cref="RetryPolicy"/>.
 /// </summary>

@@ -1,9 +1,5 @@
 namespace Norlelio.Core;
 
-/// <summary>Вид флага как он рисуется на заставке: полосы вдоль той или другой стороны либо
-/// скандинавский крест.</summary>
-public enum FlagKind { Horizontal, Vertical, NordicCross }
-
 /// <summary>
 /// Как рисуется флаг: полосы цветами #RRGGBB; у «креста» может быть ещё <see cref="Inner"/> — цвет
 /// внутренней полосы.

@@ -34,4 +34,7 @@ public enum DomeMode
 
     /// <summary>Orange; the tunnel is being disconnected.</summary>
     Disconnecting,
+
+    /// <summary>Grey; disconnected and the account has no access to connect.</summary>
+    Unconsented,
 }

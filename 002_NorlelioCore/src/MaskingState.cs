@@ -16,4 +16,7 @@ public enum MaskingState
     /// </summary>
     ForcedOn,
     ForcedOff,
+
+    /// <summary>The session has said nothing about masking.</summary>
+    Unknown,
 }

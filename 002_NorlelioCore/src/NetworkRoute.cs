@@ -1,16 +1,11 @@
 namespace Norlelio.Core;
 
-/// <summary>
-/// Как выглядит сеть, по которой идут соединения к выбранному узлу.
-/// </summary>
-public enum NetworkPath { Unknown, Direct, Tunnel }
-
 public static class NetworkRoute
 {
     public static NetworkPath Of(VpnStatus status) => status switch
     {
-        VpnStatus.Off => NetworkPath.Direct,
-        VpnStatus.On or VpnStatus.Protecting => NetworkPath.Tunnel,
+        VpnStatus.Disconnected => NetworkPath.Direct,
+        VpnStatus.Connected or VpnStatus.Unstable => NetworkPath.Tunnel,
         _ => NetworkPath.Unknown
     };
 

@@ -1,7 +1,7 @@
 namespace Norlelio.Core;
 
 /// <summary>Результат одной проверки пути до узла.</summary>
-public sealed record NodePathResult(string Endpoint, TcpStep Tcp, TimeSpan? TcpTime, TlsStep Tls, string Error, string Bind = null)
+public sealed record NodePathResult(string Endpoint, TcpStep Tcp, TimeSpan? TcpTime, TlsStep Tls, string? Error = null, string? Bind = null)
 {
     /// <summary>
     /// Строка для журнала; адрес узла и адрес привязки маскируются.

@@ -125,6 +125,37 @@ public sealed class SupportAttachmentStore
         }
     }
 
+    /// <summary>
+    ///     Downloads an attachment and keeps it on success; an id that failed less than <see cref="RetryAfter"/>
+    ///     ago is not asked again yet and gives <c>null</c>.
+    /// </summary>
+    public async Task<byte[]?> Download(ApiClient client, string token, string id, CancellationToken ct)
+    {
+        lock (Gate)
+        {
+            if (_lastAttempt.TryGetValue(id, out var failed) && DateTimeOffset.UtcNow - failed < RetryAfter)
+                return null;
+        }
+        byte[]? data = null;
+        try
+        {
+            data = await client.DownloadSupportAttachmentAsync(token, id, ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            lock (Gate)
+            {
+                if (data is { Length: > 0 })
+                    _lastAttempt.Remove(id);
+                else if (!ct.IsCancellationRequested)
+                    _lastAttempt[id] = DateTimeOffset.UtcNow;
+            }
+        }
+        if (data is { Length: > 0 })
+            Save(token, id, data);
+        return data;
+    }
+
     /// <summary>Deletes every cached attachment for the token, folder and all.</summary>
     public void Forget(string token)
     {

@@ -24,4 +24,7 @@ public enum TcpStep
 
     /// <summary>Any other failure (DNS, unparsable IP, …) → GENERIC line.</summary>
     Error,
+
+    /// <summary>RST on connect.</summary>
+    Reset,
 }
