@@ -58,7 +58,7 @@ internal sealed class EngineJournal : ILogger, ILoggerProvider
     private static JournalLevel Level(LogLevel level) => level switch
     {
         >= LogLevel.Error => JournalLevel.Error,
-        LogLevel.Warning => JournalLevel.Warning,
+        LogLevel.Warning => JournalLevel.Warn,
         _ => JournalLevel.Info
     };
 

@@ -6,6 +6,6 @@ namespace Norlelio.Vpn;
 // Applies and removes the lockdown firewall rules.
 public interface ILockdownFirewall
 {
-    string Apply(IReadOnlyList<AddressRange> outside, IReadOnlyList<IPAddress> api);
-    string Remove();
+    string? Apply(IReadOnlyList<AddressRange> outside, IReadOnlyList<IPAddress> api);
+    string? Remove();
 }

@@ -84,11 +84,11 @@ internal sealed class TunnelDnsGuard : IDisposable
         var elapsed = _transientSince is { } since ? (TimeSpan?)(DateTimeOffset.UtcNow - since) : null;
         switch (DnsGuardPolicy.NextGuardStep(_running, phase, elapsed))
         {
-            case GuardStep.RaiseGuard:
+            case GuardStep.Start:
                 _running = true;
                 Start();
                 break;
-            case GuardStep.LiftGuard:
+            case GuardStep.Stop:
                 _running = false;
                 Stop();
                 break;
@@ -96,7 +96,7 @@ internal sealed class TunnelDnsGuard : IDisposable
                 // The loop can have exited while _running stays true (a start racing a
                 // stop, or a loop that ended on its own); a Connected tick revives it,
                 // at most once per watch cycle.
-                if (phase == TunnelPhase.Connected
+                if (phase == TunnelPhase.Up
                     && _running
                     && !PollAlive()
                     && DateTimeOffset.UtcNow - _lastRevive >= GuardWatchDelay)

@@ -16,7 +16,7 @@ internal static class TunnelPhases
     /// </summary>
     public static TunnelPhase Of(ClientState state) => state switch
     {
-        ClientState.Connected => TunnelPhase.Connected,
+        ClientState.Connected => TunnelPhase.Up,
         ClientState.None or ClientState.Disconnecting or ClientState.Diagnosing => TunnelPhase.Down,
         _ => TunnelPhase.Transient
     };
@@ -24,7 +24,7 @@ internal static class TunnelPhases
     // The app's view: anything neither connected nor down reads as Transient.
     public static TunnelPhase Of(AppConnectionState state) => state switch
     {
-        AppConnectionState.Connected => TunnelPhase.Connected,
+        AppConnectionState.Connected => TunnelPhase.Up,
         AppConnectionState.None or AppConnectionState.Disconnecting => TunnelPhase.Down,
         _ => TunnelPhase.Transient
     };

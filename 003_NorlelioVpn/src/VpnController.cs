@@ -125,9 +125,9 @@ public sealed class VpnController : IDisposable
     /// Why masking is in use, as the engine reports it.
     public MaskingState MaskingState => _app.State.TcpProxyUsageReason switch
     {
-        TcpProxyUsageReason.UserRequested or TcpProxyUsageReason.AppGroupIsOnlyAllowed => MaskingState.Requested,
-        TcpProxyUsageReason.ServerRequested => MaskingState.Required,
-        _ => MaskingState.Stopped
+        TcpProxyUsageReason.UserRequested or TcpProxyUsageReason.AppGroupIsOnlyAllowed => MaskingState.Free,
+        TcpProxyUsageReason.ServerRequested => MaskingState.ForcedOn,
+        _ => MaskingState.Unknown
     };
 
     /// YouTube ad filtering is not wired in this build, so this says not
@@ -153,7 +153,7 @@ public sealed class VpnController : IDisposable
     {
         AppConnectionState.None or AppConnectionState.Disposing => VpnStatus.Disconnected,
         AppConnectionState.Connected => VpnStatus.Connected,
-        AppConnectionState.Unstable => VpnStatus.Obtaining,
+        AppConnectionState.Unstable => VpnStatus.Unstable,
         AppConnectionState.Disconnecting => VpnStatus.Disconnecting,
         _ => VpnStatus.Connecting
     };

@@ -72,7 +72,7 @@ public static class ServiceEntry
 
         // Engine routings the last run left behind (crash/kill/-9): purge the
         // OLD network before this run's engine installs a new one.
-        var guardPurge = DnsGuardMaintenance.PurgeLeftovers();
+        var guardPurge = DnsGuard.PurgeLeftovers();
         Info("dns", $"startup purge outcome={guardPurge}");
 
         // …and the engine's own addresses from the previous run; only after the purge.
@@ -164,7 +164,7 @@ public static class ServiceEntry
         // The guard is disposed before the final purge, so the purge runs after the guard's last
         // change.
         guard.Dispose();
-        var finalPurge = DnsGuardMaintenance.PurgeLeftovers(); // nothing of ours is left behind
+        var finalPurge = DnsGuard.PurgeLeftovers(); // nothing of ours is left behind
         Info("dns", $"shutdown purge outcome={finalPurge}");
         TunnelLoopGuard.Remove();
         // Lockdown learns the tunnel is down only after the tunnel, DNS guard and loop guard are
