@@ -136,14 +136,14 @@ public sealed class App : Application
             pinning,
             out var events,
             features: "announcements,bypass-toggle",
-            addresses: lockdown.ApiAddresses);
+            fallbackAddresses: lockdown.ApiAddresses);
         var accountManager = new AccountManager(
             new ApiClient(transport),
             new AesSecretTokenStore(Path.Combine(folder, "account.bin")),
             new AesSecretAccountList(Path.Combine(folder, "accounts.bin")));
         var deviceIdentity = new FileDeviceIdentity(Path.Combine(folder, "device.txt")).Get();
-        var controller = new VpnController(folder, ProductName: "SolmeDex",
-            DeviceIdentity: deviceIdentity);
+        var controller = new VpnController(folder, appName: AppName,
+            deviceId: deviceIdentity);
         _viewModel = new MainViewModel(
             accountManager,
             controller,
@@ -295,7 +295,7 @@ public sealed class App : Application
             return;
         }
 
-        var outcome = DnsGuardMaintenance.PurgeLeftovers();
+        var outcome = DnsGuard.PurgeLeftovers();
         AppJournal.Current.Info("dns", $"purge mode outcome={outcome}");
         SayToConsole(DescribePurge(outcome));
 
@@ -304,15 +304,15 @@ public sealed class App : Application
 
     static string DescribePurge(DnsGuardPurgeResult result) => result.Outcome switch
     {
-        DnsGuardPurgeOutcome.Removed =>
+        DnsGuardPurgeOutcome.Cleaned =>
             $"Убраны остатки DNS-охраны: правил — {result.RemovedFilters}.\n\n" +
             "Если интернет до этого не работал, он должен заработать сразу.",
-        DnsGuardPurgeOutcome.Clean =>
+        DnsGuardPurgeOutcome.NothingToPurge =>
             "Остатков DNS-охраны не найдено — причина не в них.",
-        DnsGuardPurgeOutcome.Connected =>
+        DnsGuardPurgeOutcome.SkippedLiveTunnel =>
             "VPN сейчас подключён, и чистка сняла бы правила работающего соединения. " +
             "Отключитесь сначала.",
-        DnsGuardPurgeOutcome.NotRemoved =>
+        DnsGuardPurgeOutcome.Failed =>
             "Не удалось убрать остатки DNS-охраны.\n\n" +
             "Проверьте доступ к nft (приложению нужны права root/CAP_NET_ADMIN); " +
             "если и так не выйдет — обратитесь в поддержку, журнал запуска сохранён.",

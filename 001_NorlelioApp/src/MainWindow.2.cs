@@ -15,7 +15,7 @@ public partial class MainWindow : Window
     {
         /// <summary>
         /// Builds one saved-account row. The row's DataContext is the account item, which must
-        /// expose Badge, Display, DetailText, IsActive, CanForget and Strings. The enclosing
+        /// expose Badge, Display, DetailText, IsActive and CanForget. The enclosing
         /// ItemsControl's DataContext supplies the commands.
         /// </summary>
         public static object Build_7(System.IServiceProvider serviceProvider)
@@ -100,9 +100,11 @@ public partial class MainWindow : Window
             forgetButton.Classes.Add("dangerIcon");
             forgetButton.VerticalAlignment = VerticalAlignment.Center;
             forgetButton.Margin = new Thickness(6, 0, 0, 0);
-            // This binding resolves against the account item, so the item itself must expose a
-            // Strings indexer.
-            forgetButton.Bind(ToolTip.TipProperty, new ReflectionBinding("Strings[win.tip.forget]"));
+            // The item has no Strings indexer, so the tooltip reads the list's view model too.
+            forgetButton.Bind(ToolTip.TipProperty, new ReflectionBinding("DataContext.Strings[win.tip.forget]")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
+            });
             forgetButton.Bind(Button.CommandParameterProperty, new ReflectionBinding());
             forgetButton.Bind(Button.CommandProperty, new ReflectionBinding("DataContext.ForgetAccountCommand")
             {
@@ -110,7 +112,7 @@ public partial class MainWindow : Window
             });
             forgetButton.Bind(Visual.IsVisibleProperty, new ReflectionBinding("CanForget"));
 
-            Path trashIcon = new Path();
+            Avalonia.Controls.Shapes.Path trashIcon = new Avalonia.Controls.Shapes.Path();
             forgetButton.Content = trashIcon;
             trashIcon.Data = Geometry.Parse("M 2,4 L 12,4                                 M 5.5,4 L 5.5,2.5 A 1,1 0 0 1 6.5,1.5 L 7.5,1.5                                 A 1,1 0 0 1 8.5,2.5 L 8.5,4                                 M 3.5,4 L 4.2,12.3 A 1.3,1.3 0 0 0 5.5,13.5 L 8.5,13.5                                 A 1.3,1.3 0 0 0 9.8,12.3 L 10.5,4                                 M 6,6.5 L 6,11 M 8,6.5 L 8,11");
             // With no stretching, the icon keeps its geometry size, about 14 by 14 units.

@@ -7,6 +7,8 @@ using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
+using Norlelio.App.ViewModels;
 
 namespace Norlelio.App;
 
@@ -18,6 +20,55 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        // The builders below are the item templates of the lists in MainWindow.axaml. The bubble
+        // builder looks the converter up, so it is in place before any list realises.
+        Resources["EmptyToGone"] = CreateEmptyToGoneConverter(null!);
+        PictureList.ItemTemplate = new FuncDataTemplate<PendingPicture>((_, _) => (Control)XamlClosure_1.Build_6(null!));
+        AccountList.ItemTemplate = new FuncDataTemplate<AccountOption>((_, _) => (Control)XamlClosure_1.Build_7(null!));
+        NodeList.ItemTemplate = new FuncDataTemplate<NodeOption>((_, _) => (Control)XamlClosure_1.Build_8(null!));
+        LanguageList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_1.Build_9(null!));
+        LanguageList.ItemTemplate = new FuncDataTemplate<LanguageOption>((_, _) => (Control)XamlClosure_1.Build_10(null!));
+        SupportList.ItemTemplate = new FuncDataTemplate<SupportRow>((_, _) => BuildMessageBubble());
+    }
+
+    bool _exitConfirmed;
+
+    // The view model has no window of its own, so the file picker for support pictures is lent
+    // to it here.
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        if (DataContext is MainViewModel vm)
+            vm.PickPictureFiles = PickPictureFilesAsync;
+    }
+
+    private async Task<string[]?> PickPictureFilesAsync()
+    {
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            AllowMultiple = true,
+            FileTypeFilter = [FilePickerFileTypes.ImageAll],
+        });
+        return [.. files.Select(f => f.TryGetLocalPath()).OfType<string>()];
+    }
+
+    // While the tunnel may be up, closing waits for the confirm dialog and goes ahead only on yes.
+    protected override async void OnClosing(WindowClosingEventArgs e)
+    {
+        base.OnClosing(e);
+        if (e.Cancel || _exitConfirmed || DataContext is not MainViewModel { ExitNeedsConfirmation: true } vm)
+            return;
+        e.Cancel = true;
+        if (!await vm.ConfirmExitAsync()) return;
+        _exitConfirmed = true;
+        Close();
+    }
+
+    // The view model disposes the VPN controller, which takes the tunnel down.
+    protected override void OnClosed(EventArgs e)
+    {
+        base.OnClosed(e);
+        (DataContext as MainViewModel)?.Dispose();
     }
 
     private static object CreateEmptyToGoneConverter(IServiceProvider services) =>

@@ -119,8 +119,11 @@ namespace Norlelio.App
                 removeButton.Bind(Button.CommandParameterProperty, new Binding());
                 // The command lives on the enclosing ItemsControl's DataContext, not on the item,
                 // so the card must sit inside an ItemsControl.
-                removeButton.Bind(Button.CommandProperty, new Binding("$parent[ItemsControl].DataContext.RemoveSupportPictureCommand"));
-                removeButton.Content = new Path
+                removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveSupportPictureCommand")
+                {
+                    RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
+                });
+                removeButton.Content = new Avalonia.Controls.Shapes.Path
                 {
                     Data = Geometry.Parse("M 3,3 L 11,11 M 11,3 L 3,11"),
                     Stretch = Stretch.None,

@@ -103,7 +103,7 @@ public static class LogTail
             var file = new FileInfo(log.Path);
             return file.Exists ? file.Length : 0;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
         {
             return 0;
         }

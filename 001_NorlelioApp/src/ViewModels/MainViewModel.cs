@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using Avalonia.Media;
 using Norlelio.Core;
 using Norlelio.Core.L10n;
-using Norlelio.Core.Payments;
 using Norlelio.Vpn;
 using SolmeDex;
 
@@ -252,7 +251,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                 // Either way the rule set is unchanged and the user is
                 // still where they were.
                 LockdownChange.NoAnswer => L.Get("desktop.lockdown.noanswer"),
-                LockdownChange.NoRights => L.Get(OperatingSystem.IsLinux()
+                LockdownChange.NoAccess => L.Get(OperatingSystem.IsLinux()
                     ? "linux.error.service.noaccess"
                     : "win.error.service.noaccess"),
                 _ => null,
@@ -710,14 +709,14 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         // Forced states win over the engine's own setting.
         get => MaskingState switch
         {
-            MaskingState.On => true,
-            MaskingState.Off => false,
+            MaskingState.ForcedOn => true,
+            MaskingState.ForcedOff => false,
             _ => _vpn.Masking,
         };
         set
         {
             // Only an Available state accepts a change, and the same value is ignored.
-            if (MaskingState != MaskingState.Available || _vpn.Masking == value) return;
+            if (MaskingState != MaskingState.Free || _vpn.Masking == value) return;
             _vpn.Masking = value;
             OnPropertyChanged();
         }
@@ -804,12 +803,12 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     }
 
     public MaskingState MaskingState => Norlelio.Core.MaskingRule.Resolve(_vpn.MaskingState, Screen.SelectedNode, _state);
-    public bool CanChangeMasking => MaskingState == MaskingState.Available;
-    public bool IsMaskingForced => MaskingState != MaskingState.Available;
+    public bool CanChangeMasking => MaskingState == MaskingState.Free;
+    public bool IsMaskingForced => MaskingState != MaskingState.Free;
 
     public Norlelio.Core.BypassState BypassState => Norlelio.Core.BypassRule.Resolve(Screen.SelectedNode, _state?.Nodes);
-    public bool CanChangeBypass => BypassState == Norlelio.Core.BypassState.Available;
-    public bool IsBypassForced => BypassState != Norlelio.Core.BypassState.Available;
+    public bool CanChangeBypass => BypassState == Norlelio.Core.BypassState.Free;
+    public bool IsBypassForced => BypassState != Norlelio.Core.BypassState.Free;
     // Automatic but not on: leaving already-blocked sites uncovered would
     // be worse than warning about it. Kept here too, not re-derived in the
     // screen, so the decision is visible to the same tests as the rest.
@@ -826,7 +825,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                 s.BypassEnabled).On;
         set
         {
-            if (BypassState != Norlelio.Core.BypassState.Available || _state is null) return;
+            if (BypassState != Norlelio.Core.BypassState.Free || _state is null) return;
             // The decision reads the last stored answer. Comparing against
             // the flag expression would miss a change while forced (both
             // sides say on) and keep the stale answer underneath to
@@ -958,7 +957,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
     private async Task AttachSupportPictureAsync()
     {
-        var paths = await PickPictureFiles().ConfigureAwait(false);
+        var paths = await PickPictureFiles();
         // A cancelled or empty pick changes nothing.
         if (paths is not { Length: > 0 }) return;
         foreach (var path in paths)
@@ -1202,7 +1201,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         if (state is null) return L.Get("plan.noaccess");
         switch (state.Access)
         {
-            case AccessLevel.Trial:
+            case AccessLevel.Free:
                 // Remaining traffic shows only when there is a quota; a quota of 0 gives the plain
                 // free label.
                 return state.TrialQuota > 0
@@ -1346,7 +1345,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                 // Routing changes only when a tunnel was up, so only then are the API connections
                 // and the path reset.
                 _connections?.Reset();
-                _path = NetworkPath.None;
+                _path = NetworkPath.Unknown;
             }
             await _account.ClaimLoginCodeAsync(code);
             // A node picked under another account means nothing under this
@@ -1495,7 +1494,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
         // While the tunnel is moving, network failures stay quiet. Otherwise the policy decides
         // whether the banner is due.
-        if (_tunnel is VpnStatus.Connecting or VpnStatus.Degraded or VpnStatus.Disconnecting || !_retry.BannerDue(pressed))
+        if (_tunnel is VpnStatus.Connecting or VpnStatus.Unstable or VpnStatus.Disconnecting || !_retry.BannerDue(pressed))
             return;
         var online = NetworkInterface.GetIsNetworkAvailable();
         _retryBanner = _retry.Banner(online);
@@ -1752,7 +1751,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         if (tunnel != _tunnel)
         {
             var message = $"state={tunnel} prev={_tunnel} prev_for={LogFormat.Span(DateTimeOffset.UtcNow - _tunnelSince)} node={AppJournal.Describe(SelectedNode)}";
-            if (tunnel == VpnStatus.Degraded) AppJournal.Current.Warn("tunnel", message);
+            if (tunnel == VpnStatus.Unstable) AppJournal.Current.Warn("tunnel", message);
             else AppJournal.Current.Info("tunnel", message);
             // Computed from the previous state before _tunnel is overwritten below. JournalDrop
             // and the resume policy both read it.
@@ -1845,12 +1844,12 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     {
         var now = DateTimeOffset.UtcNow;
         var held = now - _tunnelSince;
-        _linkProbe.Observe(_tunnel == VpnStatus.Degraded, () => _vpn.TunnelDnsServers);
+        _linkProbe.Observe(_tunnel == VpnStatus.Unstable, () => _vpn.TunnelDnsServers);
         // Steady holding is what earns the next recovery its full wait.
         if (_tunnel == VpnStatus.Connected) _recoveryPacer.Settled(held);
         var recoveryAllowed = _recoveryPacer.Allowed(now);
         var verdict = TunnelWatchdog.Decide(_tunnel, _vpn.IsPaused, held, HasError, recoveryAllowed);
-        if (_tunnel == VpnStatus.Degraded && !recoveryAllowed && held >= TunnelWatchdog.UnstableLimit)
+        if (_tunnel == VpnStatus.Unstable && !recoveryAllowed && held >= TunnelWatchdog.UnstableLimit)
         {
             // One warning per stretch of held-back recovery. The flag rearms as soon as the tunnel
             // leaves that condition.
@@ -1872,7 +1871,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                 _recoveryPacer.Recovered(now);
                 RecoverAsync();
                 break;
-            case WatchdogVerdict.ConnectStuck:
+            case WatchdogVerdict.ReportStuck:
                 // The sentence names the direction that hung: a stop or a connect.
                 SetError(_tunnel == VpnStatus.Disconnecting ? L.Get("main.error.disconnect.stuck") : L.Get("main.error.connect.stuck"));
                 break;
@@ -1925,7 +1924,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             OnPropertyChanged(nameof(StatusTitle));
             // After a redial the pooled API connections and the tracked path are dropped, and the
             // account is refreshed on the next tick.
-            _connections?.Reset(); _path = NetworkPath.None; _nextAccountRefresh = DateTimeOffset.MinValue;
+            _connections?.Reset(); _path = NetworkPath.Unknown; _nextAccountRefresh = DateTimeOffset.MinValue;
         }
     }
 
@@ -2229,7 +2228,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         ToggleConnectionCommand.RaiseCanExecuteChanged();
     }
 
-    private void SetError(string message, BannerKind kind = BannerKind.Note)
+    private void SetError(string message, BannerKind kind = BannerKind.Error)
     {
         _errorKind = kind;
         ErrorMessage = message;
@@ -2239,7 +2238,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
     private void ClearError()
     {
-        _errorKind = BannerKind.Note;
+        _errorKind = BannerKind.Error;
         ErrorMessage = null;
         OnPropertyChanged(nameof(HasError));
         OnPropertyChanged(nameof(ErrorRecovering));

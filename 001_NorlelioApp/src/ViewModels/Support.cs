@@ -9,7 +9,7 @@ using Norlelio.Core.L10n;
 namespace Norlelio.App.ViewModels;
 
 // One attachment of a support message, with a lazily fetched preview.
-public sealed class SupportAttachmentRow
+public sealed class SupportAttachmentRow : INotifyPropertyChanged
 {
     private readonly AccountManager _account;
     private Bitmap? _image;
