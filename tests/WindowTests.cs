@@ -1,16 +1,13 @@
 using System.Windows.Input;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Input;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Norlelio.App;
 using Norlelio.App.ViewModels;
 using Norlelio.Core.L10n;
 using Norlelio.Tests.App;
-using Norlelio.Vpn;
+using static Norlelio.Tests.App.WindowHarness;
 
 namespace Norlelio.Tests;
 
@@ -27,7 +24,7 @@ public sealed class WindowTests(ApiStand stand) : IClassFixture<ApiStand>
     [AvaloniaFact]
     public async Task MainScreen_ShowsTheFreshAccountsPlanAndLocation()
     {
-        var (window, vm) = await OpenAsync();
+        var (window, vm) = await OpenAsync(stand);
 
         Assert.NotEqual("…", vm.Token);
         Assert.Contains(Texts(window), t => t == vm.Token);
@@ -43,7 +40,7 @@ public sealed class WindowTests(ApiStand stand) : IClassFixture<ApiStand>
     [AvaloniaFact]
     public async Task EveryScreen_OpensOverTheMainScreen_AndCloses()
     {
-        var (window, vm) = await OpenAsync();
+        var (window, vm) = await OpenAsync(stand);
         (ICommand open, string panel, ICommand close)[] screens =
         [
             (vm.OpenNodePickerCommand, "NodePickerScreen", vm.CloseNodePickerCommand),
@@ -84,7 +81,7 @@ public sealed class WindowTests(ApiStand stand) : IClassFixture<ApiStand>
     [AvaloniaFact]
     public async Task NodeRows_ListTheOptions_AndPickAServer()
     {
-        var (window, vm) = await OpenAsync();
+        var (window, vm) = await OpenAsync(stand);
 
         await Click(ButtonFor(window, vm.OpenNodePickerCommand));
         var rows = Realized<Button>(window, "NodeList").Where(b => b.Classes.Contains("nodeRow")).ToList();
@@ -101,7 +98,7 @@ public sealed class WindowTests(ApiStand stand) : IClassFixture<ApiStand>
     [AvaloniaFact]
     public async Task AccountRows_AddAnotherByKey_AndOfferToForgetTheFirst()
     {
-        var (window, vm) = await OpenAsync();
+        var (window, vm) = await OpenAsync(stand);
         var first = vm.Token;
         var other = await stand.CreateAccountAsync();
 
@@ -126,7 +123,7 @@ public sealed class WindowTests(ApiStand stand) : IClassFixture<ApiStand>
     [AvaloniaFact]
     public async Task LanguageLinks_ListEveryLanguage_MarkingTheCurrentOne()
     {
-        var (window, vm) = await OpenAsync();
+        var (window, vm) = await OpenAsync(stand);
 
         await Click(ButtonFor(window, vm.OpenSettingsCommand));
         await Click(ButtonFor(window, vm.OpenLanguageCommand));
@@ -141,7 +138,7 @@ public sealed class WindowTests(ApiStand stand) : IClassFixture<ApiStand>
     [AvaloniaFact]
     public async Task SupportChat_ShowsAStagedPictureCard_AndTheSentMessageWithItsTile()
     {
-        var (window, vm) = await OpenAsync();
+        var (window, vm) = await OpenAsync(stand);
         var picture = Path.Combine(Directory.CreateTempSubdirectory("norlelio-pictures-").FullName, "shot.png");
         File.WriteAllBytes(picture, Png);
         // Answers later, as the file dialog does: the pick must come back to the UI thread.
@@ -180,7 +177,7 @@ public sealed class WindowTests(ApiStand stand) : IClassFixture<ApiStand>
     [AvaloniaFact]
     public async Task Closing_WhileTheTunnelIsUp_AsksFirst_AndOnYesClosesAndDisconnects()
     {
-        var (window, vm) = await OpenAsync();
+        var (window, vm) = await OpenAsync(stand);
         await Click(ButtonFor(window, vm.ToggleConnectionCommand));
         await Until(() => vm.IsConnected && vm.ExitNeedsConfirmation, "the tunnel did not come up");
         Assert.True(TunnelUp());
@@ -200,102 +197,5 @@ public sealed class WindowTests(ApiStand stand) : IClassFixture<ApiStand>
         await Until(() => closed);
         // The view model went with the window and took the tunnel down.
         Assert.False(TunnelUp());
-    }
-
-    static bool TunnelUp() =>
-        System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().Any(n => n.Name == "NorlelioConnect");
-
-    async Task<(MainWindow, MainViewModel)> OpenAsync()
-    {
-        // The controller clears leftover firewall rules when it starts, and the tunnel is real.
-        Netns.Require();
-        // Built the way App.OnFrameworkInitializationCompleted builds it, with a temp app folder.
-        var folder = Directory.CreateTempSubdirectory("norlelio-window-").FullName;
-        AppJournal.OpenAt(folder);
-        var pinning = ClientCertificatePinning.Resolve("", "", "off").Pinning!;
-        var lockdown = new LockdownClient(ServiceFolder.Path, null);
-        var transport = ApiTransport.Create([stand.Url], pinning, out var events,
-            features: "announcements,bypass-toggle", fallbackAddresses: lockdown.ApiAddresses);
-        var accountManager = new AccountManager(
-            new ApiClient(transport),
-            new AesSecretTokenStore(Path.Combine(folder, "account.bin")),
-            new AesSecretAccountList(Path.Combine(folder, "accounts.bin")));
-        var controller = new VpnController(folder, appName: "SolmeDex",
-            deviceId: new FileDeviceIdentity(Path.Combine(folder, "device.txt")).Get());
-        var vm = new MainViewModel(accountManager, controller, new FileNodeChoice(Path.Combine(folder, "node.txt")),
-            events,
-            autostart: new AutostartSetting(Path.Combine(folder, "autostart.txt")),
-            autoConnect: new AutoConnectSetting(Path.Combine(folder, "autoconnect.txt")));
-        var window = new MainWindow { DataContext = vm };
-        window.Show();
-        await vm.InitializeAsync();
-        Settle();
-        return (window, vm);
-    }
-
-    static async Task OpenAndClose(Window window, ICommand open, string panel, ICommand close)
-    {
-        Assert.False(Panel(window, panel).IsVisible);
-        await Click(ButtonFor(window, open));
-        Assert.True(Panel(window, panel).IsEffectivelyVisible, panel + " did not open");
-        await Click(ButtonFor(window, close));
-        Assert.False(Panel(window, panel).IsVisible, panel + " did not close");
-    }
-
-    static Control Panel(Window window, string name) => window.FindControl<Control>(name)!;
-
-    // The shown, enabled button bound to the command; the topmost one when several are.
-    static Button ButtonFor(Window window, ICommand command) =>
-        window.GetVisualDescendants().OfType<Button>()
-            .Last(b => ReferenceEquals(b.Command, command) && b.IsEffectivelyVisible);
-
-    // Like a mouse click: the button must be the one on top at its middle (the rendered scene may
-    // lag the layout a little), then it runs its command.
-    static async Task Click(Button button)
-    {
-        Settle();
-        Assert.True(button.IsEffectivelyEnabled, $"button {button.Content} is disabled");
-        await Until(() => OnTop(button), $"button {button.Content} is covered");
-        button.Command!.Execute(button.CommandParameter);
-        await Task.Yield();
-        Settle();
-    }
-
-    static bool OnTop(Button button)
-    {
-        var window = TopLevel.GetTopLevel(button)!;
-        var middle = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window)!.Value;
-        var hit = window.InputHitTest(middle) as Visual;
-        return hit == button || hit?.GetVisualAncestors().Contains(button) == true;
-    }
-
-    static List<T> Realized<T>(Window window, string list) where T : Visual =>
-        [.. window.FindControl<ItemsControl>(list)!.GetVisualDescendants().OfType<T>()];
-
-    static IEnumerable<string?> Texts(Window window, string? within = null) =>
-        (within is null ? window : window.FindControl<Control>(within)!)
-            .GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text);
-
-    // Runs what is queued, then lays out and renders, so hit tests see the current layout.
-    static void Settle()
-    {
-        for (var i = 0; i < 2; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-        }
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    // The view model's commands run their network work without being awaited.
-    static async Task Until(Func<bool> done, string what = "timed out")
-    {
-        var until = DateTime.UtcNow + TimeSpan.FromSeconds(15);
-        while (!done())
-        {
-            Assert.True(DateTime.UtcNow < until, what);
-            await Task.Delay(50);
-            Settle();
-        }
     }
 }
