@@ -291,7 +291,8 @@ public sealed class App : Application
             SayToConsole(
                 "режим --purge-dns: отказ — приложение запущено, правила могут быть живыми.\n" +
                 "Закройте приложение (или отключитесь от VPN и выйдите из него) и запустите чистку снова.");
-            desktop.Shutdown(0);
+            // Posted: a shutdown from inside the framework's start-up leaves its main loop to throw.
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => desktop.Shutdown(0));
             return;
         }
 
@@ -299,7 +300,7 @@ public sealed class App : Application
         AppJournal.Current.Info("dns", $"purge mode outcome={outcome}");
         SayToConsole(DescribePurge(outcome));
 
-        desktop.Shutdown(0);
+        Avalonia.Threading.Dispatcher.UIThread.Post(() => desktop.Shutdown(0));
     }
 
     static string DescribePurge(DnsGuardPurgeResult result) => result.Outcome switch

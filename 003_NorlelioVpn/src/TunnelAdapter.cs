@@ -28,7 +28,9 @@ internal static class TunnelAdapter
             if (!IsUp(ni) || !IsTunnel(ni.Name)) continue;
             // Not-yet-routable addresses are cleaned out first: anything
             // that has to live underneath gets looped through itself.
-            IReadOnlyList<IPAddress> dns = RealDns(ReadDns(ni));
+            // .NET on Linux gives every link resolv.conf's servers; those the other links share
+            // are the system's, not the tunnel's own.
+            IReadOnlyList<IPAddress> dns = RealDns(ReadDns(ni)).Except(QueryNonTunnelDns()).ToList();
             // A TUN link does not always carry per-link DNS in its settings
             // (Arch's TUN does not). The OS merges every link's DNS
             // (systemd-resolved), so anything the kernel cannot show is

@@ -14,6 +14,9 @@ public sealed class ApiStand : IAsyncLifetime
 
     public Uri Url { get; private set; } = null!;
 
+    /// <summary>The stand-in's request lines ("Request starting HTTP/1.1 GET http://…/path?query …").</summary>
+    public System.Collections.Concurrent.ConcurrentQueue<string> Requests { get; } = new();
+
     public async ValueTask InitializeAsync()
     {
         var dll = FindServer();
@@ -24,10 +27,14 @@ public sealed class ApiStand : IAsyncLifetime
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
-        foreach (var arg in new[] { dll, "--urls", Url.ToString().TrimEnd('/'), "--Stand:NodePort", FreePort().ToString() })
+        foreach (var arg in new[] { dll, "--urls", Url.ToString().TrimEnd('/'), "--Stand:NodePort", FreePort().ToString(),
+                     "--Logging:LogLevel:Microsoft.AspNetCore.Hosting.Diagnostics", "Information" })
             start.ArgumentList.Add(arg);
         _process = Process.Start(start)!;
-        _process.OutputDataReceived += (_, _) => { };
+        _process.OutputDataReceived += (_, e) =>
+        {
+            if (e.Data?.Contains("Request starting") == true) Requests.Enqueue(e.Data);
+        };
         _process.ErrorDataReceived += (_, _) => { };
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
@@ -63,6 +70,20 @@ public sealed class ApiStand : IAsyncLifetime
         answer.EnsureSuccessStatusCode();
         using var json = System.Text.Json.JsonDocument.Parse(await answer.Content.ReadAsStringAsync());
         return json.RootElement.GetProperty("token").GetString()!;
+    }
+
+    /// <summary>An operator route under /operator/accounts/{token}, e.g. ("GET", "") for the account's state
+    /// and chat, ("POST", "/messages") for a reply, ("PUT", "/access") for its access.</summary>
+    public async Task<System.Text.Json.JsonElement> OperatorAsync(string token, string method, string path, object? body = null)
+    {
+        using var http = new HttpClient();
+        using var request = new HttpRequestMessage(new HttpMethod(method), new Uri(Url, $"/operator/accounts/{token}{path}"))
+        {
+            Content = body is null ? null : System.Net.Http.Json.JsonContent.Create(body),
+        };
+        var answer = await http.SendAsync(request);
+        answer.EnsureSuccessStatusCode();
+        return System.Text.Json.JsonDocument.Parse(await answer.Content.ReadAsStringAsync()).RootElement.Clone();
     }
 
     static int FreePort()

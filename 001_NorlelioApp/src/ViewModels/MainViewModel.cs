@@ -78,6 +78,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     bool _isInLanguage;
     readonly YoutubeFilterChoice? _youtubeChoice;
     bool _youtubeFilterBusy;
+    // The value a running switch asked for.
+    bool _youtubeFilterAsked;
     bool _youtubeFilterAtOpen;
     string? _youtubeFilterError;
     string? _bypassError;
@@ -727,7 +729,9 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     public bool YoutubeFilter
     {
         // Reads false whenever the engine cannot filter, whatever was saved.
-        get => _vpn.YoutubeFilterAvailable && (_youtubeChoice?.Wanted ?? false);
+        // While a switch runs it reads the value asked for, so the switch sees a change when the
+        // outcome is raised.
+        get => _youtubeFilterBusy ? _youtubeFilterAsked : _vpn.YoutubeFilterAvailable && (_youtubeChoice?.Wanted ?? false);
         set
         {
             // Ignored while a switch is running.
@@ -775,10 +779,14 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     private async Task ApplyYoutubeFilterAsync(bool wanted)
     {
         _youtubeFilterBusy = true;
+        _youtubeFilterAsked = wanted;
         YoutubeFilterError = null;
         OnPropertyChanged(nameof(CanChangeYoutubeFilter));
         try
         {
+            // Yields first: the switch's own write into YoutubeFilter ends and reads the asked
+            // value back before the outcome is raised below, which then moves the switch.
+            await Task.Yield();
             var applied = await _vpn.SetYoutubeFilterAsync(wanted);
             // Only a failed switch-on is reported.
             if (wanted && !applied)
