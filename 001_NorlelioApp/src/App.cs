@@ -97,7 +97,7 @@ public sealed class App : Application
         {
             AppJournal.Current.Error("app", "build has no api url — exiting");
             SayToConsole("Сборка собрана без адреса сервиса.\nСоберите с -p:ApiUrls=… или задайте переменную NORLELIO_URL.");
-            desktop.Shutdown(1);
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => desktop.Shutdown(1));
             return;
         }
         // A malformed entry throws here rather than being skipped.
@@ -115,7 +115,7 @@ public sealed class App : Application
         {
             AppJournal.Current.Error("app", "certificate pinning not configured — exiting");
             SayToConsole(applied.Refusal ?? "нет пинов");
-            desktop.Shutdown(1);
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => desktop.Shutdown(1));
             return;
         }
         if (applied.Pinning.IsEnabled)

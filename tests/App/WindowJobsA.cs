@@ -353,6 +353,19 @@ public sealed class LaunchJobsA
         Assert.Contains("login link forwarded to the running app", Journal(home));
     }
 
+    // Job 1's refusal: with no pins and no test-stand setting the window says why and ends by
+    // itself (Program.Main returns 0 for the window role), not aborted from inside its start-up.
+    [Fact]
+    public async Task Start_WithoutPins_SaysWhyAndEnds()
+    {
+        Netns.Require();
+        var environment = Environment(Directory.CreateTempSubdirectory("norlelio-launch-").FullName);
+        environment.Remove("NORLELIO_PINNING");
+        using var refused = ServiceProcess.Window(environment);
+        Assert.Equal(0, await refused.Exited());
+        Assert.Contains("NORLELIO_PINNING", refused.Output);
+    }
+
     // Job 14: --autostart with launch at login off exits at once; with it on the window starts.
     [Fact]
     public async Task Autostart_ExitsAtOnceWhenLaunchAtLoginIsOff_ElseTheWindowStarts()
