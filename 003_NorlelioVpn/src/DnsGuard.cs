@@ -165,7 +165,7 @@ public sealed class DnsGuard
 
     /// <summary>The same name TunnelAdapter looks for; it exists only while a tunnel does.</summary>
     private static bool TunnelExists() =>
-        NetworkInterface.GetAllNetworkInterfaces().Any(n => string.Equals(n.Name, "NorlelioConnect", StringComparison.Ordinal));
+        NetworkInterface.GetAllNetworkInterfaces().Any(n => string.Equals(n.Name, ServiceFiles.AdapterName, StringComparison.Ordinal));
 
     /// <summary>
     /// The guard's table as nft lists it: whether it is there, and the handle and key of
