@@ -34,6 +34,17 @@ public sealed class WindowTests(ApiStand stand) : IClassFixture<ApiStand>
         Assert.NotNull(vm.SelectedNode);
         Assert.Contains(Texts(window), t => t == vm.SelectedNodeLabel);
         Assert.True(ButtonFor(window, vm.ToggleConnectionCommand).IsEffectivelyEnabled);
+
+        // Access lost and back: the main button's text follows each refresh.
+        var connect = ButtonFor(window, vm.ToggleConnectionCommand).Content;
+        foreach (var access in new[] { "expired", "free" })
+        {
+            await stand.OperatorAsync(vm.Token, "PUT", "/access", new { access });
+            vm.RefreshSoon();
+            await Until(() => vm.CanToggle == (access == "free"), "no refresh after access=" + access);
+            Assert.Equal(vm.ActionText, window.GetVisualDescendants().OfType<Button>().Single(b => b.Command == vm.ToggleConnectionCommand).Content);
+        }
+        Assert.Equal(connect, vm.ActionText);
         window.Close();
     }
 

@@ -1,3 +1,5 @@
+using Norlelio.Core.L10n;
+
 namespace Norlelio.Core;
 
 //<summary>
@@ -19,12 +21,12 @@ public sealed record VpnNode
     /// </summary>
     public bool IsAuto => Location.Length == 0;
 
-    public string Title => IsAuto ? Name : NodePlace.Line(this);
+    public string Title => IsAuto ? L.Get("node.auto.title") : NodePlace.Line(this);
 
     /// <summary>
     /// Auto has no place of its own, so it shows a fixed hint.
     /// </summary>
-    public string Note => IsAuto ? "самый быстрый из доступных" : NodePlace.Code(this);
+    public string Note => IsAuto ? L.Get("node.auto.subtitle") : NodePlace.Code(this);
 
     //<summary>Авто-версия строки серверов: переносит ключ.</summary>
     public static VpnNode Auto(string accessKey) => new()

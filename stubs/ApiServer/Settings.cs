@@ -14,7 +14,7 @@ public sealed class StandSettings
     public string[] Dns { get; init; } = [];
 
     public long TrialQuota { get; init; }
-    public int TrialResetDays { get; init; } = 30;
+    public int TrialResetDays { get; init; } = 1;
     public int LoginCodeMinutes { get; init; } = 10;
     public int PayCodeMinutes { get; init; } = 30;
     public string PayBot { get; init; } = "stand_pay_bot";

@@ -14,6 +14,9 @@ namespace VpnHood.Core.Client.VpnServices.Abstractions.Messaging;
 public interface IMessageClient
 {
     Task Disconnect(CancellationToken cancellationToken = default);
+
+    /// <summary>Throws when the host's message channel no longer takes a connection.</summary>
+    Task Probe(CancellationToken cancellationToken = default);
 }
 
 public static class TcpMessageTransport
@@ -64,8 +67,7 @@ public sealed class TcpMessageClient(string configFolder) : IMessageClient
 {
     public async Task Disconnect(CancellationToken cancellationToken = default)
     {
-        var api = StandInJson.TryRead<ApiFile>(TcpMessageTransport.GetApiFilePath(configFolder))
-                  ?? throw new IOException("The host's API file is missing or unreadable.");
+        var api = ReadApiFile();
         using var tcp = new TcpClient(AddressFamily.InterNetwork);
         await tcp.ConnectAsync(IPAddress.Loopback, api.Port, cancellationToken).ConfigureAwait(false);
         var stream = tcp.GetStream();
@@ -74,6 +76,16 @@ public sealed class TcpMessageClient(string configFolder) : IMessageClient
         if (reply.Error is { } error)
             throw new InvalidOperationException(error);
     }
+
+    /// <summary>Connects and closes without a message; the listener lets that pass unlogged.</summary>
+    public async Task Probe(CancellationToken cancellationToken = default)
+    {
+        using var tcp = new TcpClient(AddressFamily.InterNetwork);
+        await tcp.ConnectAsync(IPAddress.Loopback, ReadApiFile().Port, cancellationToken).ConfigureAwait(false);
+    }
+
+    private ApiFile ReadApiFile() => StandInJson.TryRead<ApiFile>(TcpMessageTransport.GetApiFilePath(configFolder))
+                                     ?? throw new IOException("The host's API file is missing or unreadable.");
 }
 
 public sealed class TcpMessageListener(string folder)
@@ -122,6 +134,10 @@ public sealed class TcpMessageListener(string folder)
                 if (error is null)
                     await disconnect().ConfigureAwait(false);
                 await TcpMessageTransport.WriteAsync(stream, new DisconnectReply { Error = error }, CancellationToken.None).ConfigureAwait(false);
+            }
+            catch (EndOfStreamException)
+            {
+                // A probe: closed before any message.
             }
             catch (Exception ex)
             {

@@ -1,5 +1,6 @@
 // Stand-in for the VPN engine library: the window's side of the engine. It hands a connection to the
-// device's service host in vpn.config, starts the host through the device, and follows it in vpn.status.
+// device's service host in vpn.config, starts the host through the device, and follows it in vpn.status
+// and through its message channel.
 using Microsoft.Extensions.Logging;
 using VpnHood.AppLib.Api.App;
 using VpnHood.AppLib.Api.Proxies;
@@ -36,7 +37,7 @@ public sealed class VpnHoodApp : IDisposable
         _log = new AppLogFile(Path.Combine(NoBackupStorageFolderPath, "app.log"));
         State = new AppState(_log.Path);
         VhLogger.AddProvider(_log);
-        _watcher = new Timer(_ => FollowStatus(), null, options.EventWatcherInterval, options.EventWatcherInterval);
+        _watcher = new Timer(_ => Watch(), null, options.EventWatcherInterval, options.EventWatcherInterval);
     }
 
     public static VpnHoodApp Init(IDevice device, AppOptions options) => new(device, options);
@@ -112,6 +113,27 @@ public sealed class VpnHoodApp : IDisposable
     {
         await using var log = new FileStream(_log.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         await log.CopyToAsync(stream).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Follows vpn.status and, while connected, the host itself: a host gone without a word (killed)
+    /// leaves its status at Connected, so a channel that refuses is reported as an unreachable host.
+    /// </summary>
+    private void Watch()
+    {
+        FollowStatus();
+        if (State.ConnectionState != AppConnectionState.Connected) return;
+        try
+        {
+            _device.CreateMessageClient().Probe().GetAwaiter().GetResult();
+        }
+        catch (Exception ex)
+        {
+            // A host that stopped in order has reported it by now.
+            FollowStatus();
+            if (State.ConnectionState == AppConnectionState.Connected)
+                Update(AppConnectionState.None, null, ApiError.From(new VpnServiceUnreachableException(ex.Message)), TcpProxyUsageReason.None);
+        }
     }
 
     /// <summary>Takes a new status of the current connection into <see cref="State"/>.</summary>

@@ -217,9 +217,8 @@ public sealed partial class WindowJobsA(ApiStand stand) : IClassFixture<ApiStand
                 await Click(ButtonFor(window, vm.OpenNodePickerCommand));
                 var shown = Shown(window);
                 Assert.DoesNotContain(shown, t => RawKey().IsMatch(t));
-                // The Auto row and the latency unit are Russian in every language by the code's design.
-                Assert.DoesNotContain(shown, t => Cyrillic().IsMatch(t) && t != LanguageNames.Of("ru")
-                    && t != VpnNode.Auto("").Title && t != VpnNode.Auto("").Note && !t.EndsWith(" мс"));
+                // The latency unit is Russian in every language by the code's design.
+                Assert.DoesNotContain(shown, t => Cyrillic().IsMatch(t) && t != LanguageNames.Of("ru") && !t.EndsWith(" мс"));
                 await Click(ButtonFor(window, vm.CloseNodePickerCommand));
                 await ClaimAnsweringYes(window, vm, "NoSuchCode1");
                 Assert.Equal(await ServerRefusal("NoSuchCode1", language), vm.ErrorMessage);

@@ -33,6 +33,9 @@ public sealed class WindowJobsB(ApiStand stand) : IClassFixture<ApiStand>
         Assert.Contains("198.51.100.0/24", Engine(folder).GetProperty("SplitIpsViaDevice").GetProperty("Excludes").GetString());
 
         await OpenSettingsScreen(window, vm.OpenBypassCommand);
+        // The switch's long label wraps at the window's default width instead of running off it.
+        var label = Switch(window, "BypassScreen").GetVisualDescendants().OfType<TextBlock>().First();
+        Assert.True(label.TextLayout.Width <= label.Bounds.Width, label.Text);
         await Flip(Switch(window, "BypassScreen"));
         await UntilAsync(async () => (await stand.OperatorAsync(vm.Token, "GET", "")).GetProperty("state")
             .TryGetProperty("bypassEnabled", out var saved) && saved.ValueKind == JsonValueKind.False, "the choice did not reach the server");

@@ -232,8 +232,16 @@ public sealed class TunnelJobsTests(TunnelStand stand) : IClassFixture<TunnelSta
         await Until(() => !vm.IsConnected && Journal().Contains("error_type=ServiceStoppingException"), "the window did not see the loss");
         Assert.Contains("service lost under live tunnel — reconnecting", Journal());
 
-        await StartService();
+        service = await StartService();
         await Until(() => vm.IsConnected && TunnelUp(), "the tunnel was not resumed");
+
+        // Killed, the service reports nothing: the engine finds its channel gone.
+        Assert.Equal(0, ServiceProcess.Kill(service.Pid));
+        await Until(() => !vm.IsConnected, "the window missed the killed service");
+        Assert.Contains("error_type=VpnServiceUnreachableException", Journal());
+        Assert.Contains("resume=yes", Journal().Split("error_type=VpnServiceUnreachableException")[1]);
+        await StartService();
+        await Until(() => vm.IsConnected && TunnelUp(), "the tunnel was not resumed after the kill");
     }
 
     // Job 5: no service; the window hosts the engine and its own DNS guard follows the tunnel.
@@ -258,10 +266,17 @@ public sealed class TunnelJobsTests(TunnelStand stand) : IClassFixture<TunnelSta
     [AvaloniaFact]
     public async Task Lockdown_SwitchedInSettings_FollowsTheTunnel_AndIsLiftedFromTheMainScreen()
     {
-        await StartService();
+        var service = await StartService();
         var (window, vm) = await OpenWindow();
         await Click(ButtonFor(window, vm.OpenSettingsCommand));
         var toggle = window.GetVisualDescendants().OfType<ToggleSwitch>().Single(t => t.Content as string == L.Get("settings.lockdown"));
+
+        // A declined confirm makes nothing, and the switch snaps back.
+        toggle.IsChecked = true;
+        Settle();
+        await Click(ButtonFor(window, vm.ConfirmNoCommand));
+        Assert.False(toggle.IsChecked);
+        Assert.DoesNotContain("norlelio_lockdown", Netns.Ruleset());
 
         async Task Switch(bool on)
         {
@@ -296,7 +311,20 @@ public sealed class TunnelJobsTests(TunnelStand stand) : IClassFixture<TunnelSta
         (window, vm) = await OpenWindow();
         await Until(() => vm.ShowLockdownUnlock, "no lockdown-off button while it blocks access");
         await Click(ButtonFor(window, vm.TurnOffLockdownCommand));
-        await Until(() => !Netns.Ruleset().Contains("norlelio_lockdown") && Lockdown()!.Contains("\"Enabled\":false"), "lockdown off left the rules");
+        await Until(() => !vm.IsChangingLockdown && !Netns.Ruleset().Contains("norlelio_lockdown") && Lockdown()!.Contains("\"Enabled\":false"),
+            "lockdown off left the rules");
+
+        // With the service stopped the request goes unanswered, and the switch snaps back.
+        Assert.Equal(0, await service.Stop());
+        Settle();
+        await Click(ButtonFor(window, vm.OpenSettingsCommand));
+        toggle = window.GetVisualDescendants().OfType<ToggleSwitch>().Single(t => t.Content as string == L.Get("settings.lockdown"));
+        toggle.IsChecked = true;
+        Settle();
+        await Click(ButtonFor(window, vm.ConfirmYesCommand));
+        await ServiceProcess.Until(() => { Settle(); return !vm.IsChangingLockdown; }, "the unanswered request did not end", 25);
+        Assert.False(toggle.IsChecked);
+        Assert.Equal(L.Get("desktop.lockdown.noanswer"), vm.LockdownError);
     }
 
     // Job 7: the service's DNS guard blocks the system's resolver while the session's are in use.

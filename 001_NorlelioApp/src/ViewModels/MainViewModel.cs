@@ -80,6 +80,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     bool _youtubeFilterBusy;
     // The value a running switch asked for.
     bool _youtubeFilterAsked;
+    // The value a running lockdown request asked for.
+    bool? _lockdownAsked;
     bool _youtubeFilterAtOpen;
     string? _youtubeFilterError;
     string? _bypassError;
@@ -204,10 +206,11 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
     // Bound to the toggle on screen, so what the user sees is always the
     // rules in place rather than an intention: if the change fails the
-    // toggle snaps back on its own.
+    // toggle snaps back on its own. While a request runs it reads the value asked for, so the
+    // toggle sees a change when the outcome is raised.
     public bool Lockdown
     {
-        get => _lockdownView.Enabled;
+        get => _lockdownAsked ?? _lockdownView.Enabled;
         set
         {
             // Ignored while a change is running, so the binding keeps showing the current rule
@@ -234,9 +237,12 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         // A new request wipes the previous request's sentence; a declined confirmation leaves the
         // row empty.
         SetLockdownRequestError(null);
+        _lockdownAsked = value;
 
         try
         {
+            // Yields first, so the toggle's own write ends and reads the asked value back.
+            await Task.Yield();
             // Turning it on is confirmed first; the answer comes back
             // through the same screen (ConfirmAnsweredAsync).
             if (value && !await ConfirmAsync(L.Get("desktop.lockdown.confirm"), L.Get("desktop.lockdown.confirm.yes")))
@@ -267,6 +273,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         finally
         {
             IsChangingLockdown = false;
+            _lockdownAsked = null;
             RefreshLockdown();
             // Raised even when RefreshLockdown found nothing new. The toggle has already flipped
             // on screen and must re-read the held rules to snap back.
@@ -1567,6 +1574,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(StatusNote));
         OnPropertyChanged(nameof(HasStatusNote));
         OnPropertyChanged(nameof(CanToggle));
+        OnPropertyChanged(nameof(ActionText));
         OnPropertyChanged(nameof(Dome));
         OnPropertyChanged(nameof(CanPay));
         OnPropertyChanged(nameof(PayText));
