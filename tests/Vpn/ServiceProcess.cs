@@ -50,10 +50,22 @@ internal sealed class ServiceProcess : IDisposable
         return new ServiceProcess(start);
     }
 
-    /// <summary>The window's binary under a throw-away X server, with the given environment.</summary>
+    /// <summary>
+    /// One X server for every window run here. It writes its display number once it is ready, so
+    /// no start-up signal can be missed (xvfb-run's can, and then hangs).
+    /// </summary>
+    private static readonly Lazy<string> Display = new(() =>
+    {
+        var server = Process.Start(new ProcessStartInfo("Xvfb", ["-displayfd", "1", "-nolisten", "tcp"]) { RedirectStandardOutput = true })!;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill();
+        return ":" + server.StandardOutput.ReadLine();
+    });
+
+    /// <summary>The window's binary on that X server, with the given environment.</summary>
     public static ServiceProcess Window(IDictionary<string, string> environment, params string[] arguments)
     {
-        var start = new ProcessStartInfo("xvfb-run", ["-a", Binary, .. arguments]);
+        var start = new ProcessStartInfo(Binary, arguments);
+        start.Environment["DISPLAY"] = Display.Value;
         foreach (var (name, value) in environment) start.Environment[name] = value;
         return new ServiceProcess(start);
     }
