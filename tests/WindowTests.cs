@@ -42,7 +42,7 @@ public sealed class WindowTests(ApiStand stand) : IClassFixture<ApiStand>
             await stand.OperatorAsync(vm.Token, "PUT", "/access", new { access });
             vm.RefreshSoon();
             await Until(() => vm.CanToggle == (access == "free"), "no refresh after access=" + access);
-            Assert.Equal(vm.ActionText, window.GetVisualDescendants().OfType<Button>().Single(b => b.Command == vm.ToggleConnectionCommand).Content);
+            Assert.Equal(vm.ActionText, ButtonFor(window, vm.ToggleConnectionCommand).Content);
         }
         Assert.Equal(connect, vm.ActionText);
         window.Close();

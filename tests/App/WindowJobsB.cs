@@ -55,12 +55,7 @@ public sealed class WindowJobsB(ApiStand stand) : IClassFixture<ApiStand>
         await Click(ButtonFor(window, vm.CloseSettingsCommand));
 
         // A node that bypasses on its own shows the switch on, locked, with the reason.
-        await PickNode(window, vm, n => n.Bypass);
-        await OpenSettingsScreen(window, vm.OpenBypassCommand);
-        var locked = Switch(window, "BypassScreen");
-        Assert.True(locked.IsChecked);
-        Assert.False(locked.IsEffectivelyEnabled);
-        Assert.Contains(vm.Strings["bypass.forced"], Texts(window, "BypassScreen"));
+        await ForcedByNode(window, vm, n => n.Bypass, vm.OpenBypassCommand, "BypassScreen", vm.Strings["bypass.forced"]);
         window.Close();
     }
 
@@ -79,12 +74,7 @@ public sealed class WindowJobsB(ApiStand stand) : IClassFixture<ApiStand>
         await Click(ButtonFor(window, vm.CloseProtocolCommand));
         await Click(ButtonFor(window, vm.CloseSettingsCommand));
 
-        await PickNode(window, vm, n => n.Masking);
-        await OpenSettingsScreen(window, vm.OpenProtocolCommand);
-        var locked = Switch(window, "ProtocolScreen");
-        Assert.True(locked.IsChecked);
-        Assert.False(locked.IsEffectivelyEnabled);
-        Assert.Contains(vm.Strings["protocol.forced"], Texts(window, "ProtocolScreen"));
+        await ForcedByNode(window, vm, n => n.Masking, vm.OpenProtocolCommand, "ProtocolScreen", vm.Strings["protocol.forced"]);
         window.Close();
     }
 
@@ -268,6 +258,18 @@ public sealed class WindowJobsB(ApiStand stand) : IClassFixture<ApiStand>
         var node = vm.NodeOptions.Select(o => o.Node).First(which);
         await Click(Realized<Button>(window, "NodeList").Single(b => ReferenceEquals(b.CommandParameter, node)));
         await Until(() => !vm.IsPickingNode && vm.SelectedNode?.Location == node.Location);
+    }
+
+    // Picks the node, then finds the screen's switch on and locked, with the reason shown.
+    static async Task ForcedByNode(Window window, MainViewModel vm, Func<VpnNode, bool> which,
+        System.Windows.Input.ICommand open, string screen, string reason)
+    {
+        await PickNode(window, vm, which);
+        await OpenSettingsScreen(window, open);
+        var locked = Switch(window, screen);
+        Assert.True(locked.IsChecked);
+        Assert.False(locked.IsEffectivelyEnabled);
+        Assert.Contains(reason, Texts(window, screen));
     }
 
     // The engine's saved settings, as VpnController keeps them in the app folder.

@@ -269,7 +269,8 @@ public sealed class TunnelJobsTests(TunnelStand stand) : IClassFixture<TunnelSta
         var service = await StartService();
         var (window, vm) = await OpenWindow();
         await Click(ButtonFor(window, vm.OpenSettingsCommand));
-        var toggle = window.GetVisualDescendants().OfType<ToggleSwitch>().Single(t => t.Content as string == L.Get("settings.lockdown"));
+        ToggleSwitch LockdownToggle() => window.GetVisualDescendants().OfType<ToggleSwitch>().Single(t => t.Content as string == L.Get("settings.lockdown"));
+        var toggle = LockdownToggle();
 
         // A declined confirm makes nothing, and the switch snaps back.
         toggle.IsChecked = true;
@@ -318,7 +319,7 @@ public sealed class TunnelJobsTests(TunnelStand stand) : IClassFixture<TunnelSta
         Assert.Equal(0, await service.Stop());
         Settle();
         await Click(ButtonFor(window, vm.OpenSettingsCommand));
-        toggle = window.GetVisualDescendants().OfType<ToggleSwitch>().Single(t => t.Content as string == L.Get("settings.lockdown"));
+        toggle = LockdownToggle();
         toggle.IsChecked = true;
         Settle();
         await Click(ButtonFor(window, vm.ConfirmYesCommand));

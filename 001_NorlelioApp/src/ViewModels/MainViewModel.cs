@@ -33,6 +33,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
     LockdownView _lockdownView;
     bool _isChangingLockdown;
+    // The value a running lockdown request asked for.
+    bool? _lockdownAsked;
     // A request that failed in this run. Null when no request failed.
     string? _lockdownRequestError;
 
@@ -80,8 +82,6 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     bool _youtubeFilterBusy;
     // The value a running switch asked for.
     bool _youtubeFilterAsked;
-    // The value a running lockdown request asked for.
-    bool? _lockdownAsked;
     bool _youtubeFilterAtOpen;
     string? _youtubeFilterError;
     string? _bypassError;
