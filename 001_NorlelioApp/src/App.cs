@@ -16,7 +16,11 @@ public sealed class App : Application
     const string AppName = "SolmeDex";
     const string PurgeDnsArg = "--purge-dns";
     const string AutostartArg = "--autostart";
-    const string SingleInstanceName = "solmedex-single";
+    // The abstract socket namespace is shared by every user, so the name carries this user's uid.
+    static readonly string SingleInstanceName = $"solmedex-single-{geteuid()}";
+
+    [System.Runtime.InteropServices.DllImport("libc")]
+    static extern uint geteuid();
 
     static Socket? _singleInstanceSocket;
 

@@ -113,6 +113,7 @@ public sealed class AccountManager
             // The store is cleared and Token set to null before EnsureAccountAsync runs. Without
             // that, it would hand back the same unknown token instead of creating one.
             tokenStore.Clear();
+            accountList?.Forget(token);
             Token = null;
             // Handlers run before the new account exists.
             AccountReset?.Invoke(this, EventArgs.Empty);

@@ -21,7 +21,9 @@ public sealed class FileNodeChoice : INodeChoice
             // A file over 128 bytes is treated as having no saved choice.
             if (!info.Exists || info.Length > Limit)
                 return null;
-            return File.ReadAllText(_path).Trim();
+            // A blank file is Auto, which reads as null.
+            var location = File.ReadAllText(_path).Trim();
+            return location.Length == 0 ? null : location;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -29,10 +31,11 @@ public sealed class FileNodeChoice : INodeChoice
         }
     }
 
-    public void Write(string location)
+    public void Write(string? location)
     {
         // An over-long value is dropped without touching the file, so the previous choice stays.
-        if (location.Length > Limit)
+        // Null writes an empty file: Auto.
+        if (location?.Length > Limit)
             return;
         try
         {

@@ -26,7 +26,7 @@ public static class LogFormat
         HttpRequestException http when http.HttpRequestError != HttpRequestError.Unknown => Http(http.HttpRequestError),
         HttpRequestException { StatusCode: { } status } => $"http_{(int)status}",
         AuthenticationException => "tls_failed",
-        TimeoutException or TaskCanceledException => "timeout",
+        TimeoutException or TaskCanceledException { InnerException: TimeoutException } => "timeout",
         OperationCanceledException => "canceled",
         UnauthorizedAccessException => "access_denied",
         _ => string.Empty,

@@ -90,7 +90,7 @@ public sealed record MainScreenState
         VpnStatus.Unstable => DomeMode.Unstable,
         VpnStatus.Connecting => DomeMode.Connecting,
         VpnStatus.Disconnecting => DomeMode.Disconnecting,
-        _ => Account is { CanConnect: true } ? DomeMode.Off : DomeMode.Unconsented
+        _ => Account is { CanConnect: false } ? DomeMode.Unconsented : DomeMode.Off
     };
 
     // Pressing the toggle stops the connection or the attempt rather than starting one.

@@ -65,9 +65,11 @@ public static class NodeProbe
             using var document = JsonDocument.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(raw)));
             return document.RootElement.TryGetProperty("ser", out var server) ? read(server) : null;
         }
-        catch (Exception ex) when (ex is FormatException or JsonException or DecoderFallbackException)
+        catch (Exception ex) when (ex is FormatException or JsonException or DecoderFallbackException
+                                       or InvalidOperationException)
         {
-            // A malformed key reads the same as a key without the field: null.
+            // A malformed key, or a field of the wrong JSON type, reads the same as a key without
+            // the field: null.
             return null;
         }
     }

@@ -36,7 +36,7 @@ internal static class TunnelAdapter
             // (systemd-resolved), so anything the kernel cannot show is
             // asked of it — without that the tunnel's own servers are
             // never found and the restore on disconnect finds nothing.
-            if (dns.Count == 0) dns = ReadResolvectlDns(ni.Name);
+            if (dns.Count == 0) dns = RealDns(ReadResolvectlDns(ni.Name));
             // No DNS on the tunnel link — nothing to derive. Going on to
             // another interface's servers here is how DNS has been sent
             // into a split-tunnel exclusion path before.
@@ -67,7 +67,7 @@ internal static class TunnelAdapter
                 // systemd-resolved's merged answer is taken only for the
                 // same link from its own table.
                 foreach (var (linkName, servers) in merged)
-                    if (string.Equals(linkName, ni.Name, StringComparison.OrdinalIgnoreCase)) link = servers;
+                    if (string.Equals(linkName, ni.Name, StringComparison.OrdinalIgnoreCase)) link = RealDns(servers);
             dns.AddRange(link);
         }
         return dns;

@@ -178,7 +178,7 @@ internal sealed class TunnelDnsGuard : IDisposable
             previous = _guardPoll;
             _guardPoll = poll;
         }
-        // The previous loop disposes its own source when it exits.
+        // Taken out of the slot, the previous loop's source is left undisposed by its loop.
         previous?.Cancel();
         // The loop raises the block once the tunnel's own DNS answers, then watches it:
         // it re-checks the installed filters every few ticks, and after consecutive
@@ -355,12 +355,11 @@ internal sealed class TunnelDnsGuard : IDisposable
             }
             finally
             {
-                // Only the loop disposes its source; Start and Stop only cancel it.
-                poll.Dispose();
                 // Clears the slot only if no newer loop has taken it, so the observer can
-                // tell this loop is gone.
+                // tell this loop is gone. Only then is the source disposed: one that Start or
+                // Stop took out of the slot is theirs to cancel, and is left undisposed.
                 using var clearScope = _guardGate.EnterScope();
-                if (ReferenceEquals(_guardPoll, poll)) _guardPoll = null;
+                if (ReferenceEquals(_guardPoll, poll)) { _guardPoll = null; poll.Dispose(); }
             }
         });
     }

@@ -332,15 +332,30 @@ public sealed class LaunchJobsA
         return reader.ReadToEnd();
     }
 
-    // Job 3: a second launch hands its link to the copy holding the name, then exits.
+    // Job 3: a second launch hands its link to the copy holding the name, then exits; another
+    // user's copy is not this user's, and takes no link of theirs.
     [Fact]
     public async Task SecondLaunch_HandsItsLoginLinkToTheRunningCopy_AndExits()
     {
         Netns.Require();
-        using var running = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
-        running.Bind(new UnixDomainSocketEndPoint("\0solmedex-single"));
-        running.Listen(1);
         const string link = "kupolconnect://login?c=Code12345";
+        var theirHome = Directory.CreateTempSubdirectory("norlelio-launch-").FullName;
+        File.SetUnixFileMode(theirHome, (UnixFileMode)Convert.ToInt32("777", 8));
+        using (var theirs = ServiceProcess.WindowOf(65534, Environment(theirHome)))
+        {
+            await ServiceProcess.Until(() => Journal(theirHome).Contains("started agent="), "their window did not start:\n" + theirs.Output, 30);
+            var ownHome = Directory.CreateTempSubdirectory("norlelio-launch-").FullName;
+            using var own = ServiceProcess.Window(Environment(ownHome), link);
+            await ServiceProcess.Until(() => Journal(ownHome).Contains("started agent="), "the window did not start:\n" + Journal(ownHome), 30);
+            Assert.DoesNotContain("forwarded", Journal(ownHome));
+            Assert.Equal(0, ServiceProcess.Kill(own.Pid));
+            await own.Exited();
+        }
+
+        // The tests run as root: uid 0's name.
+        using var running = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
+        running.Bind(new UnixDomainSocketEndPoint("\0solmedex-single-0"));
+        running.Listen(1);
         var home = Directory.CreateTempSubdirectory("norlelio-launch-").FullName;
 
         using var second = ServiceProcess.Window(Environment(home), link);

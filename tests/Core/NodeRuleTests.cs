@@ -93,4 +93,31 @@ public sealed class NodeRuleTests
         Assert.Equal("Трафик на сегодня закончился",
             NodeErrors.Translate("All traffic quota; Daily traffic quota", paid));
     }
+
+    [Fact]
+    public void SavedNodeChoice_ClearedWithNullOrBlank_ReadsAsAuto()
+    {
+        var choice = new FileNodeChoice(Path.Combine(Directory.CreateTempSubdirectory("norlelio-node-").FullName, "node.txt"));
+        choice.Write("DE");
+        Assert.Equal("DE", choice.Read());
+        choice.Write(null);
+        Assert.Null(choice.Read());
+        choice.Write("DE");
+        choice.Write("  ");
+        Assert.Null(choice.Read());
+    }
+
+    [Fact]
+    public async Task KeyFieldsOfTheWrongJsonType_ReadAsMissing()
+    {
+        static string Key(string json) => "vh://" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(json));
+
+        Assert.Equal(["192.0.2.1:443"], NodeProbe.EndpointsOf(Key("""{"ser":{"ep":["192.0.2.1:443"],"hname":"node"}}""")));
+        foreach (var json in new[] { "[1]", """{"ser":"node"}""", """{"ser":{"ep":[443],"hname":"node"}}""" })
+        {
+            Assert.Empty(NodeProbe.EndpointsOf(Key(json)));
+            Assert.Null(await NodeProbe.MeasureAsync(Key(json)));
+        }
+        Assert.Null(NodeProbe.HostNameOf(Key("""{"ser":"node"}""")));
+    }
 }

@@ -62,9 +62,19 @@ internal sealed class ServiceProcess : IDisposable
     });
 
     /// <summary>The window's binary on that X server, with the given environment.</summary>
-    public static ServiceProcess Window(IDictionary<string, string> environment, params string[] arguments)
+    public static ServiceProcess Window(IDictionary<string, string> environment, params string[] arguments) =>
+        Window(new ProcessStartInfo(Binary, arguments), environment);
+
+    /// <summary>
+    /// The same as another user: only the uid differs, the files stay readable as they are to root.
+    /// </summary>
+    public static ServiceProcess WindowOf(int uid, IDictionary<string, string> environment, params string[] arguments) =>
+        Window(new ProcessStartInfo("setpriv", [$"--reuid={uid}", $"--regid={uid}", "--clear-groups",
+            "--inh-caps=+dac_read_search,+dac_override", "--ambient-caps=+dac_read_search,+dac_override", Binary, .. arguments]),
+            environment);
+
+    private static ServiceProcess Window(ProcessStartInfo start, IDictionary<string, string> environment)
     {
-        var start = new ProcessStartInfo(Binary, arguments);
         start.Environment["DISPLAY"] = Display.Value;
         foreach (var (name, value) in environment) start.Environment[name] = value;
         return new ServiceProcess(start);

@@ -372,11 +372,11 @@ public sealed class TunnelJobsTests(TunnelStand stand) : IClassFixture<TunnelSta
         Assert.DoesNotContain("norlelio_dns_guard", Netns.Ruleset());
         Assert.Contains("Остатков DNS-охраны не найдено — причина не в них.", await Purge());
 
-        // Another copy holds the single-instance name.
+        // Another copy of this user (root, uid 0) holds the single-instance name.
         Leftover();
         using (var other = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP))
         {
-            other.Bind(new UnixDomainSocketEndPoint("\0solmedex-single"));
+            other.Bind(new UnixDomainSocketEndPoint("\0solmedex-single-0"));
             other.Listen(1);
             Assert.Contains("режим --purge-dns: отказ — приложение запущено", await Purge());
         }

@@ -977,11 +977,11 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         if (paths is not { Length: > 0 }) return;
         foreach (var path in paths)
         {
-            // A draft holds at most three pictures; the rest of a multi-file pick is dropped with
-            // one message.
-            if (SupportPictures.Count >= 3)
+            // A draft holds at most the budget's pictures (three, one fewer when the report goes
+            // along); the rest of a multi-file pick is dropped with one message.
+            if (SupportPictures.Count >= SupportAttachmentBudget)
             {
-                SupportError = L.Format("support.attach.too_many", 3);
+                SupportError = L.Format("support.attach.too_many", SupportAttachmentBudget);
                 break;
             }
             var name = Path.GetFileName(path);

@@ -57,7 +57,7 @@ public static class Printf
 			}
 
 			// A run of digits followed by '$' is a numbered substitution (%1$@); otherwise the next unused argument is used.
-			int explicitIndex = -1;
+			int? explicitIndex = null;
 			int specifier = next;
 			int digits = specifier;
 			while (digits < format.Length && char.IsAsciiDigit(format[digits]))
@@ -85,7 +85,7 @@ public static class Printf
 				break;
 			}
 
-			int index = explicitIndex >= 0 ? explicitIndex : implicitIndex;
+			int index = explicitIndex ?? implicitIndex;
 			char converter = format[specifier];
 
 			// An object, a decimal, a fixed-point and an integer are the forms this program writes.
@@ -110,7 +110,7 @@ public static class Printf
 			// identically.
 			result.Append(Render(args[index], culture));
 
-			if (explicitIndex < 0)
+			if (explicitIndex is null)
 			{
 				// Numbered references leave the plain counter alone: %2$@ followed by %@ takes
 				// args[1] then args[0].
