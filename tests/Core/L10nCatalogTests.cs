@@ -64,7 +64,7 @@ public sealed partial class L10nCatalogTests
         while (!File.Exists(Path.Combine(root.FullName, "Norlelio.slnx"))) root = root.Parent!;
         var (plain, formatted) = (new HashSet<string>(), new HashSet<string>());
         foreach (var file in Directory.EnumerateFiles(root.FullName, "*.*", SearchOption.AllDirectories)
-                     .Where(f => Regex.IsMatch(f, @"/(Norlelio\.(App|Core|Vpn)/(?!bin/|obj/)|004_VeltaRex/src/).*\.(cs|axaml)$")))
+                     .Where(f => Regex.IsMatch(f, @"/(Norlelio\.(App|Core|Vpn)|VeltaRex)/(?!bin/|obj/).*\.(cs|axaml)$")))
         {
             foreach (Match m in KeyPattern().Matches(File.ReadAllText(file)))
                 (m.Groups["call"].Value is "Format" or "Plural" ? formatted : plain).Add(m.Groups["key"].Value);
