@@ -89,7 +89,7 @@ internal static class TunnelAdapter
         ni.OperationalStatus == OperationalStatus.Up;
 
     private static bool IsTunnel(string name) =>
-        string.Equals(name, "NorlelioConnect", StringComparison.Ordinal);
+        string.Equals(name, ServiceFiles.AdapterName, StringComparison.Ordinal);
 
     private static IReadOnlyList<IPAddress> ReadDns(NetworkInterface ni)
     {

@@ -64,7 +64,7 @@ public static class TunnelLoopGuard
     {
         // This name must equal the AdapterName VpnController gives the engine and TunnelAdapter's
         // match. Otherwise the rule matches no packets.
-        var (ok, status, detail) = new NftEngine().Apply(BuildScript("NorlelioConnect"));
+        var (ok, status, detail) = new NftEngine().Apply(BuildScript(ServiceFiles.AdapterName));
         return ok ? null : $"exit={status} {detail}";
     }
 

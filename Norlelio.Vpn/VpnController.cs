@@ -36,7 +36,7 @@ public sealed class VpnController : IDisposable
         {
             PackageTitle = "NorlelioConnect",
             CompanyName = "Norlelio",
-            AdapterName = "NorlelioConnect",
+            AdapterName = ServiceFiles.AdapterName,
             LogoAssetPath = string.Empty,
             PrivacyConsentAssetName = string.Empty,
             DeviceId = deviceId,
