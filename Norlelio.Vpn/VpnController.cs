@@ -271,8 +271,8 @@ public sealed class VpnController : IDisposable
             ? []
             : 
             [
-                new("служба", Path.Combine(ServiceFiles.LogsFolder(ServiceFolder.Path), "norlelio-app.log")),
-                new("движок службы", Path.Combine(ServiceFiles.LogsFolder(ServiceFolder.Path), "vpn-engine.log"))
+                new("служба", Path.Combine(ServiceFiles.LogsFolder(ServiceFolder.Path), AppJournal.FileName)),
+                new("движок службы", Path.Combine(ServiceFiles.LogsFolder(ServiceFolder.Path), ServiceFiles.EngineLogFileName))
             ];
 
     /// The service now runs out of the machine folder; the per-user folder
