@@ -73,7 +73,7 @@ public static class LockdownFiles
 
         // The limit is 64 KiB. Anything larger, or anything that is not a regular file, is deleted
         // without being parsed.
-        if (!ProcTransport.IsSmallRegularFile(path, 65536))
+        if (!ProcTransport.IsSmallRegularFile(path, ProcTransport.MaxJsonBytes))
         {
             ProcTransport.TryDelete(path);
             return null;

@@ -189,7 +189,7 @@ public sealed class NorlelioLinuxDevice : IDevice
         var info = transport.TryReadJson<ProcAgentInfo>(transport.AgentInfoJsonPath);
         // A missing or unreadable info file, or one of another version, counts as the service not
         // running.
-        if (info is null || info.Version != 1)
+        if (info is null || info.Version != ProcTransport.ProtocolVersion)
         {
             return false;
         }
