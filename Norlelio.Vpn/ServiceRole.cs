@@ -17,7 +17,7 @@ public static class ServiceRole
     public static bool Requested(IEnumerable<string> args) =>
         args.Contains(Arg, StringComparer.Ordinal);
 
-    // comm truncates at 15 chars; "NorlelioConnect" is exactly 12, not a cut.
+    // comm truncates at 15 chars; "NorlelioConnect" is exactly 15, not a cut.
     public static bool IsServiceProcess(string comm, int ownerUid) =>
         ownerUid == RootUid
         && string.Equals(comm, ProcessName, StringComparison.Ordinal);
