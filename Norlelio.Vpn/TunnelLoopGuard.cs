@@ -22,7 +22,7 @@ namespace Norlelio.Vpn;
 /// onto the inet/forward hook: WireGuard strips a TUN packet's mark before
 /// forwarding, so a rule matching a fwmark there never sees the packets it is
 /// meant to stop. DNS is exempt — whether it itself leaves through the
-/// gateway is Rule 1's decision, not this guard's. Every other TCP connection
+/// gateway is another rule's decision, not this guard's. Every other TCP connection
 /// bound to a private peer is cut off: on a local network that traffic belongs
 /// to the network and must never travel the encrypted path.
 public static class TunnelLoopGuard
