@@ -20,8 +20,4 @@ public sealed class LockdownRequest
     /// window sent.
     /// </summary>
     public DateTimeOffset SentUtc { get; set; } = DateTimeOffset.UtcNow;
-
-    public LockdownRequest()
-    {
-    }
 }
