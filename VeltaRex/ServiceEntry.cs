@@ -66,7 +66,7 @@ public static class ServiceEntry
         // Lockdown before the tunnel exists.
         var lockdown = new LockdownController(
             transport,
-            NftLockdownFirewall.ForThisProcess("NorlelioConnect"),
+            NftLockdownFirewall.ForThisProcess(ServiceFiles.AdapterName),
             LockdownController.HostsOf(apiUrls));
         lockdown.Start();
 
@@ -76,7 +76,7 @@ public static class ServiceEntry
         Info("dns", $"startup purge outcome={guardPurge}");
 
         // …and the engine's own addresses from the previous run; only after the purge.
-        try { LinuxTunVpnAdapter.RemoveLeftovers("NorlelioConnect", "NorlelioConnect"); }
+        try { LinuxTunVpnAdapter.RemoveLeftovers(ServiceFiles.AdapterName, ServiceFiles.AdapterName); }
         catch (Exception ex) { Warn("dns", $"engine leftovers not removed {LogFormat.Error(ex)}"); }
 
         var loopGuardError = TunnelLoopGuard.Install();

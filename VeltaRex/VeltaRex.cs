@@ -46,7 +46,7 @@ public sealed class VeltaRex : IVpnServiceHandler, IDisposable
     {
         var settings = new LinuxVpnAdapterSettings
         {
-            AdapterName = "NorlelioConnect",
+            AdapterName = ServiceFiles.AdapterName,
             AppId = adapterSettings.AppId,
             AutoRestart = adapterSettings.AutoRestart,
             MaxPacketSendDelay = adapterSettings.MaxPacketSendDelay,
