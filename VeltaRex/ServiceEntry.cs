@@ -56,7 +56,7 @@ public static class ServiceEntry
         // A journal that fails to open is reported but does not stop the service; logging still
         // reaches the console.
         if (AppJournal.Current.Path == null)
-            Error("service", $"journal not opened path={Path.Combine(logs, "norlelio-app.log")}");
+            Error("service", $"journal not opened path={Path.Combine(logs, AppJournal.FileName)}");
         EngineJournal.Install(logs);
 
         // Runs before anything is published, so a leftover request from a crashed run is never
@@ -107,7 +107,7 @@ public static class ServiceEntry
         if (!ConfigUsable(transport))
         {
             Warn("tunnel", "vpn.config is not a regular file or exceeds the size limit — deleted");
-            ProcTransport.TryDelete(Path.Combine(transport.ConfigFolder, "vpn.config"));
+            ProcTransport.TryDelete(Path.Combine(transport.ConfigFolder, ProcTransport.ConfigFileName));
         }
 
         var api = new ApiFilePublisher(privateFolder, folder);
@@ -285,7 +285,7 @@ public static class ServiceEntry
 
     private static bool ConfigUsable(ProcTransport transport)
     {
-        var path = Path.Combine(transport.ConfigFolder, "vpn.config");
+        var path = Path.Combine(transport.ConfigFolder, ProcTransport.ConfigFileName);
 
         var file = new FileInfo(path);
         // A missing file that is not a link counts as usable and the client runs without a config;
