@@ -74,8 +74,7 @@ static class ServiceFolderAccess {
         }
 
         // The status is a single file the service rewrites; an account in the group may rewrite it too.
-        if (!CreateOwnFile(Path.Combine(folder, ProcTransport.StatusFileName),
-                UnixFileMode.GroupWrite | UnixFileMode.GroupRead | UnixFileMode.UserWrite | UnixFileMode.UserRead))
+        if (!CreateOwnFile(Path.Combine(folder, ProcTransport.StatusFileName), StatusMode))
             return $"vpn.status: не удалось завести файл (место занято)";
 
         // Null means success; any text returned is the message for the user.
