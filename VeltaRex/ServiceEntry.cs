@@ -207,10 +207,10 @@ public static class ServiceEntry
                 {
                     // Only protocol version 1 is accepted; any other request is logged and
                     // dropped.
-                    if (request.Version != 1)
+                    if (request.Version != ProcTransport.ProtocolVersion)
                     {
                         Warn("tunnel", $"connect request ignored reason=protocol_mismatch request={request.Version} "
-                                       + $"service={1}");
+                                       + $"service={ProcTransport.ProtocolVersion}");
                     }
                     else if (DateTimeOffset.UtcNow - request.SentUtc > StaleRequestWindow)
                     {
