@@ -51,9 +51,9 @@ static class ServiceFolderAccess {
     /// <param name="folder">the service folder for the chosen mode</param>
     /// <param name="user">an account that keeps access if its group membership is lost</param>
     public static string? Prepare(string folder, string? user, Action<string> log) {
-        var gid = GroupId("norlelio");
+        var gid = GroupId(ServiceFolder.GroupName);
         if (gid == null)
-            log($"group missing group=norlelio — service folder opens to root only; reinstall the package");
+            log($"group missing group={ServiceFolder.GroupName} — service folder opens to root only; reinstall the package");
 
         // A non-null LinkTarget means the folder path is a symbolic link, so it is refused before
         // CreateDirectory or setfacl can act on the link's target.
@@ -185,14 +185,14 @@ static class ServiceFolderAccess {
         var actual = File.GetUnixFileMode(dir);
         // The kernel can drop setgid when the process is not in the folder's group.
         if (actual != mode)
-            log($"folder mode mismatch path={dir} actual={actual} wanted={mode} (service not in group {"norlelio"}?)");
+            log($"folder mode mismatch path={dir} actual={actual} wanted={mode} (service not in group {ServiceFolder.GroupName}?)");
         GrantAcl(dir, shared, user, log);
     }
 
     static void GrantAcl(string dir, bool shared, string? user, Action<string> log) {
         // default entries so that files created later inside get the same rights
         var perms = shared ? "rwX" : "rX";
-        var acl = $"g:{"norlelio"}:{perms},d:g:{"norlelio"}:{perms}";
+        var acl = $"g:{ServiceFolder.GroupName}:{perms},d:g:{ServiceFolder.GroupName}:{perms}";
         if (!string.IsNullOrWhiteSpace(user))
             acl += $",u:{user}:{perms},d:u:{user}:{perms}";   // keep access when the group membership is lost
         RunSetfacl(new[] { "-m", acl, dir }, dir, log);
@@ -216,7 +216,7 @@ static class ServiceFolderAccess {
         catch (Win32Exception) {
             // acl package missing: then only the group bit is in force
             if (!_aclWarned)
-                log($"setfacl not installed — service folder is reachable by group only group=norlelio (takes effect at next sign-in)");
+                log($"setfacl not installed — service folder is reachable by group only group={ServiceFolder.GroupName} (takes effect at next sign-in)");
             _aclWarned = true;
         }
     }
