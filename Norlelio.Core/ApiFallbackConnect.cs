@@ -41,7 +41,7 @@ public static class ApiFallbackConnect
                 // empty list, and other exceptions propagate.
                 addresses = fallback();
             }
-            catch (Exception ex2) when (ex2 is IOException or UnauthorizedAccessException)
+            catch (Exception readError) when (readError is IOException or UnauthorizedAccessException)
             {
                 addresses = [];
             }
@@ -63,9 +63,9 @@ public static class ApiFallbackConnect
                     AppJournal.Current.Info("api", $"name not resolved host={target.Host} — connected by the service's address {address}");
                     return stream;
                 }
-                catch (SocketException ex2)
+                catch (SocketException connectError)
                 {
-                    last = ex2;
+                    last = connectError;
                 }
             }
 

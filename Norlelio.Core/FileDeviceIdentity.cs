@@ -13,10 +13,10 @@ public sealed class FileDeviceIdentity(string path)
     public string Get()
     {
         // A missing, unreadable or over-long file reaches Resolve as null.
-        var (id, saved) = DeviceIdentity.Resolve(Read());
+        var (id, random) = DeviceIdentity.Resolve(Read());
         // The id is written only when Resolve sets the flag. A failed write is ignored and the
         // returned id is still used.
-        if (saved)
+        if (random)
             Write(id);
         return id;
     }

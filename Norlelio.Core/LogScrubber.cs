@@ -22,13 +22,13 @@ public static partial class LogScrubber
         // the key partly visible.
         var rewritten = AccessKey().Replace(text, KeyMask);
         rewritten = Ipv4().Replace(rewritten, Ipv4Mask);
-        rewritten = Ipv6().Replace(rewritten, IsIpv6Like);
+        rewritten = Ipv6().Replace(rewritten, MaskIfIpv6);
         return Guid().Replace(rewritten, GuidMask);
     }
 
     // <summary>Шаблон IPv6 ловит и время вида <c>12:30:45</c>: маскируется только то, где есть <c>::</c> или
     // шестнадцатеричная буква.</summary>
-    private static string IsIpv6Like(Match match)
+    private static string MaskIfIpv6(Match match)
     {
         var value = match.Value;
         var isIpv6Like =

@@ -135,7 +135,7 @@ public static class NodePathProbe
 
             // Port 0 lets the OS pick the source port.
             try { if (src is not null) socket.Bind(new IPEndPoint(src, 0)); }
-            catch (SocketException b) { return new NodePathResult(endpoint, TcpStep.Error, null, TlsStep.Skipped, $"bind {b.SocketErrorCode}", bind); }
+            catch (SocketException bindError) { return new NodePathResult(endpoint, TcpStep.Error, null, TlsStep.Skipped, $"bind {bindError.SocketErrorCode}", bind); }
         }
 
         // StepsAsync knows nothing of binding, so the adapter label is added to whatever it

@@ -66,10 +66,10 @@ public static class WfpLockdownPlan
                 ]);
             // Outside ranges of this family are split into groups of at most 500, one filter each;
             // 1,200 ranges give three filters all named "outside".
-            foreach (var half in outside.Where(r => r.First.AddressFamily == family)
+            foreach (var chunk in outside.Where(r => r.First.AddressFamily == family)
                          .Chunk(RangesPerFilter))
                 Permit(filters, "outside", v6,
-                    [.. half.Select(r => new WfpLockdownCondition.RemoteRange(r))]);
+                    [.. chunk.Select(r => new WfpLockdownCondition.RemoteRange(r))]);
 
             // The block filter has no conditions and weight 0, below the permit weight of 10, so
             // traffic no permit matches falls through to it.

@@ -210,10 +210,10 @@ public static class Localization
 	private sealed record Catalog
 	{
 		private static readonly Assembly Own = typeof(Catalog).Assembly;
-		public Catalog(Dictionary<string, string> Strings, Dictionary<string, Dictionary<string, string>> Plurals)
+		public Catalog(Dictionary<string, string> strings, Dictionary<string, Dictionary<string, string>> plurals)
 		{
-			this.Strings = Strings;
-			this.Plurals = Plurals;
+			this.Strings = strings;
+			this.Plurals = plurals;
 		}
 
 		/// <summary>The strings of <paramref name="language"/>, the payment strings winning over the general ones under the same key.</summary>
