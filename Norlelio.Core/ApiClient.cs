@@ -268,7 +268,7 @@ public sealed class ApiClient
     {
         // Checked before any base64 encoding or request, so an oversized list never reaches the
         // server.
-        if (attachments is not null && attachments.Count > 3)
+        if (attachments is not null && attachments.Count > SupportAttachments.MaxPerMessage)
             throw new ArgumentException("Не больше 3 вложений", nameof(attachments));
 
         var payload = new SupportPostPayload

@@ -39,7 +39,7 @@ public sealed class AppJournal
             // journal.
             Directory.CreateDirectory(folder);
             var path = System.IO.Path.Combine(folder, FileName);
-            Current = new AppJournal(new JournalFile(path, 131072, 300), path);
+            Current = new AppJournal(new JournalFile(path, JournalFile.DefaultMaxBytes, JournalFile.MaxMessageChars), path);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
         {

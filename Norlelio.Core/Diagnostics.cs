@@ -12,7 +12,7 @@ public static class Diagnostics
     public static SupportAttachment LogAttachment(
         string technicalBlock,
         IReadOnlyList<LogSource> logs,
-        int budget = 65536,
+        int budget = LogTail.DefaultBudget,
         IReadOnlyList<string>? network = null)
     {
         // The network section is added only when there are lines; a null or empty list adds

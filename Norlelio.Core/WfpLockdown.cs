@@ -61,7 +61,7 @@ public static class WfpLockdownPlan
                 Permit(filters, "api", v6,
                 [
                     new WfpLockdownCondition.Protocol(Tcp),
-                    new WfpLockdownCondition.RemotePort(443),
+                    new WfpLockdownCondition.RemotePort(LockdownPolicy.ApiPort),
                     .. sameApi.Select(a => new WfpLockdownCondition.RemoteRange(new AddressRange(a, a)))
                 ]);
             // Outside ranges of this family are split into groups of at most 500, one filter each;
