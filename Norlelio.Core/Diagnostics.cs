@@ -24,8 +24,8 @@ public static class Diagnostics
 
         return new SupportAttachment
         {
-            Name = "диагностика.txt",
-            ContentType = "text/plain",
+            Name = SupportAttachments.DiagnosticsFileName,
+            ContentType = SupportAttachments.TextPlain,
             // Перед вложением приватные данные в тексте маскируются.
             Data = Encoding.UTF8.GetBytes(LogScrubber.Mask(diagnostics)),
         };

@@ -7,12 +7,12 @@ public sealed class LanguageHeaderHandler(Func<string> current) : DelegatingHand
         CancellationToken cancellationToken)
     {
         // Removing first keeps a re-sent request from carrying a stale or second value.
-        request.Headers.Remove("X-App-Lang");
+        request.Headers.Remove(ApiTransport.LanguageHeader);
         // The language is read on every request, so a change takes effect on the next call.
         var language = current();
         // A blank language sends no header at all.
         if (!string.IsNullOrWhiteSpace(language))
-            request.Headers.TryAddWithoutValidation("X-App-Lang", language);
+            request.Headers.TryAddWithoutValidation(ApiTransport.LanguageHeader, language);
         return base.SendAsync(request, cancellationToken);
     }
 }

@@ -18,7 +18,7 @@ public static class YoutubeTrustProbe
 	/// <summary>Asks the cage at <see cref="YoutubeFilter.ProxyAddress"/> whether this computer trusts the answer it gives.</summary>
 	/// <param name="ct">Cancels the wait; the check also stops on its own after <see cref="Timeout"/>.</param>
 	public static Task<YoutubeTrustState> ProbeAsync(CancellationToken ct)
-		=> ProbeAsync(new System.Net.IPEndPoint(YoutubeFilter.ProxyAddress, TlsPort), "www.youtube.com", ct);
+		=> ProbeAsync(new System.Net.IPEndPoint(YoutubeFilter.ProxyAddress, TlsPort), YoutubeFilter.WebHost, ct);
 
 	/// <summary>Asks the cage at <paramref name="proxy"/> whether this computer trusts the certificate it gives for <paramref name="host"/>.</summary>
 	public static async Task<YoutubeTrustState> ProbeAsync(
