@@ -24,7 +24,7 @@ public static class NetworkAdapters
     {
         try
         {
-            using var socket = new Socket(family, SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
+            using var socket = new Socket(family, SocketType.Dgram, ProtocolType.Udp);
             // Connecting a UDP socket sends nothing. It only makes the system pick a route and the
             // local address it would use.
             socket.Connect(family == AddressFamily.InterNetworkV6 ? ProbeV6 : ProbeV4);

@@ -222,7 +222,7 @@ public sealed class SupportCache
                 return null;
             return SupportMapper.ToChat(cached.Chat);
         }
-        catch (Exception caught) when (caught is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        catch (Exception caught) when (caught is IOException or UnauthorizedAccessException or JsonException)
         {
             return null;
         }

@@ -33,7 +33,7 @@ public static class Localization
 		=> _preference;
 
 	/// <summary>The culture of the current language, used to format numbers in its sentences.</summary>
-	public static System.Globalization.CultureInfo Culture
+	public static CultureInfo Culture
 		=> _culture;
 
 	/// <summary>The chosen language, defaulting to <see cref="Default"/>.</summary>
