@@ -13,11 +13,11 @@ public static class Bytes
     /// Units are binary. Gigabytes show one decimal; MB and KB are truncated to whole numbers.
     /// Example: 1,572,864 bytes gives "1" MB.
     /// </summary>
-    public static string Format(long value) => Localization.Culture switch
+    public static string Format(long value) => value switch
     {
-        _ when value >= GiB => L.Format("units.size.gb", (value / (double)GiB).ToString("0.#", Localization.Culture)),
-        _ when value >= MiB => L.Format("units.size.mb", value / MiB),
-        _ when value >= KiB => L.Format("units.size.kb", value / KiB),
+        >= GiB => L.Format("units.size.gb", (value / (double)GiB).ToString("0.#", Localization.Culture)),
+        >= MiB => L.Format("units.size.mb", value / MiB),
+        >= KiB => L.Format("units.size.kb", value / KiB),
         _ => L.Format("units.size.b", value),
     };
 

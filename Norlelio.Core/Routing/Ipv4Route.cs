@@ -115,9 +115,9 @@ public static class Ipv4RouteComplement
 			// Starts from the largest block aligned at first. Address 0 is aligned to every size,
 			// so it starts from the whole space.
 			int size = first == 0 ? 32 : BitOperations.TrailingZeroCount(first);
-			// Shrinks until the block ends at or before last; the sum stays below 2^33, so long
+			// Shrinks until the block ends at or before last; the sum stays below 2^33, so it
 			// cannot overflow.
-			while ((ulong)((long)first + (1L << size) - 1L) > last)
+			while (first + (1UL << size) - 1 > last)
 			{
 				--size;
 			}
