@@ -26,9 +26,9 @@ public enum DomeMode
 
     /// <summary>
     /// Orange; connected but the link is loaded, rerouted, or the tunnel is
-    /// flapping. Renders exactly like <see cref="Connecting"/> (ADR-053) but
+    /// flapping. Renders exactly like <see cref="Connecting"/> but
     /// stays distinct: replay and the footer label name the user's attention
-    /// prompt, and the virtual Watchman's step 4 collects exactly these.
+    /// prompt, and the virtual Watchman collects exactly these.
     /// </summary>
     Unstable,
 

@@ -4,7 +4,6 @@ namespace Norlelio.Core;
 /// Hour-guard event fired once when the account crosses a limit boundary:
 /// the ACTIVE window opens on the 30-minute threshold, or the account hits
 /// its limit ("stop"). Android <c>AccountRepository.GuardStep</c>.
-/// ADR-30 (guard), ADR-56 (window switch), ADR-59 (active-first order).
 /// </summary>
 public enum GuardStep
 {

@@ -2,12 +2,11 @@ namespace Norlelio.Core;
 
 /// <summary>
 /// List of accounts that have logged in on this device, most recent first.
-/// Each Windows user has their own list (ADR-163); the first token on the
+/// Each Windows user has their own list; the first token on the
 /// list is the default account.
 /// </summary>
 /// <remarks>
 /// Android <c>AccountList</c> in <c>App/core/.../AccountList.kt</c>.
-/// Windows implementation in ADR-163.
 /// </remarks>
 public interface IAccountList
 {

@@ -2,7 +2,7 @@ namespace Norlelio.Core;
 
 /// <summary>
 /// Stores the node-location filter chosen on the main screen. Missing,
-/// blank, and the literal "Auto" all mean <i>Auto</i> (ADR-162); a real
+/// blank, and the literal "Auto" all mean <i>Auto</i>; a real
 /// value is a country code (<c>DE</c>) or the marker <c>R:&lt;cc&gt;</c> for
 /// a multi-country row.
 /// </summary>

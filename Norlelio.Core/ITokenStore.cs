@@ -2,7 +2,7 @@ namespace Norlelio.Core;
 
 /// <summary>
 ///     Stores the device token on this device (Android <c>TokenStore</c> with the
-///     Windows DPAPI-backed <c>WindowsTokenStore</c> — ADR-20).
+///     Windows DPAPI-backed <c>WindowsTokenStore</c>).
 /// </summary>
 public interface ITokenStore
 {

@@ -2,8 +2,8 @@ namespace Norlelio.Core;
 
 /// <summary>
 /// Severity of a client-journal entry; the host colors a row by it and the
-/// support packet writes the word beside the text. Open enum vocabulary
-/// (ADR-15): an older client receiving a higher code treats it as
+/// support packet writes the word beside the text. Open enum vocabulary:
+/// an older client receiving a higher code treats it as
 /// <see cref="Info"/>.
 /// </summary>
 public enum JournalLevel

@@ -1,10 +1,10 @@
 namespace Norlelio.Core;
 
 /// <summary>
-/// Obfuscation enforced through the SYSTEM dome (ADR-123): core-owned like
-/// the ADR-30 guard — held across <c>Connection.Reset</c>, honored by the
+/// Obfuscation enforced through the SYSTEM dome: core-owned like
+/// the guard — held across <c>Connection.Reset</c>, honored by the
 /// reconnect-on-save pass. The wire vocabulary is the two forcing words
-/// (<c>FORCED_ON</c>, <c>FORCED_OFF</c>, ADR-15 open enum).
+/// (<c>FORCED_ON</c>, <c>FORCED_OFF</c>, an open enum).
 /// </summary>
 public enum MaskingState
 {

@@ -1,7 +1,7 @@
 namespace Norlelio.Core;
 
 /// <summary>
-/// Domain 2's ISP reachability (ADR-46). The closed enum vocabulary the
+/// ISP reachability. The closed enum vocabulary the
 /// operator reads in a support packet — never a continuation of
 /// <see cref="TcpStep"/>/<see cref="TlsStep"/>, whose meaning is "the node
 /// answered". ISP blocking has physical parity with the null-protocol:
@@ -10,7 +10,7 @@ namespace Norlelio.Core;
 /// </summary>
 public enum NetworkPath
 {
-    /// <summary>No Domain 2 evidence yet (fresh window, Linux host, probes off).</summary>
+    /// <summary>No reachability evidence yet (fresh window, Linux host, probes off).</summary>
     Unknown,
 
     /// <summary>Node answered TCP and TLS (direct or through a tunnel).</summary>

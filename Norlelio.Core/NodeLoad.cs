@@ -1,8 +1,8 @@
 namespace Norlelio.Core;
 
 /// <summary>
-///     The operator's three-point server load vocabulary (ADR-37), shown only in
-///     Advanced and carried in the support packet (ADR-34). Below the loadable
+///     The operator's three-point server load vocabulary, shown only in
+///     Advanced and carried in the support packet. Below the loadable
 ///     threshold the operator sends <c>NULL</c>.
 /// </summary>
 public enum NodeLoad

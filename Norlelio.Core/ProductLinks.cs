@@ -1,9 +1,9 @@
 namespace Norlelio.Core;
 
 /// <summary>
-/// Presentation registry (ADR-134): product URLs OUT of the protocol, where
+/// Presentation registry: product URLs OUT of the protocol, where
 /// the Android host keeps them — hardcoding the site address inside the
-/// protocol was the mistake ADR-131 fixed. The same read also disqualifies
+/// protocol was a mistake. The same read also disqualifies
 /// any integration that would require the server to know its own public
 /// address.
 /// </summary>
@@ -12,7 +12,7 @@ namespace Norlelio.Core;
 /// </remarks>
 public static class ProductLinks
 {
-    /// <summary>ADR-69 privacy policy — the ONLY outgoing link on login.</summary>
+    /// <summary>The privacy policy — the ONLY outgoing link on login.</summary>
     public const string PrivacyPolicy = "https://product-site.example/privacy";
 
     /// <summary>The site's fixed downloads page (proxy /download).</summary>

@@ -1,6 +1,6 @@
 namespace Norlelio.Core;
 
-/// <summary>Who wrote a support message (ADR-70 two-way dialogue).</summary>
+/// <summary>Who wrote a support message (two-way dialogue).</summary>
 public enum SupportAuthor
 {
     /// <summary>
@@ -11,7 +11,7 @@ public enum SupportAuthor
     Operator,
 
     /// <summary>
-    ///     The operator's own QUESTION in the B4 choice (yes/no): answered via
+    ///     The operator's own QUESTION in a yes/no choice: answered via
     ///     <c>POST /api/support/answer</c>, not as a dialogue reply.
     /// </summary>
     Announcement,

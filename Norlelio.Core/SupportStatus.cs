@@ -1,8 +1,8 @@
 namespace Norlelio.Core;
 
 /// <summary>
-///     Support-ticket status word from <c>GET /api/support/status</c> (ADR-23).
-///     Unknown wire values fold to <c>Open</c> (ADR-15: no breaking changes).
+///     Support-ticket status word from <c>GET /api/support/status</c>.
+///     Unknown wire values fold to <c>Open</c> (no breaking changes).
 /// </summary>
 public enum SupportStatus
 {

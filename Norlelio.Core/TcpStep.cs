@@ -3,9 +3,9 @@ namespace Norlelio.Core;
 /// <summary>
 /// The verdict of the shared-map slice's bare TCP connect to the
 /// selected node, written to the pane header as <c>PING N ms [LABEL]</c>
-/// (ADR-21) and to the diagnostics snapshot as two fields
+/// and to the diagnostics snapshot as two fields
 /// (<c>tcp=&lt;STEP&gt;</c> plus the latency row). The same verdict the
-/// support packet carries as <c>tcpStep</c> (ADR-47). The step travels
+/// support packet carries as <c>tcpStep</c>. The step travels
 /// as its enum name.
 /// </summary>
 public enum TcpStep

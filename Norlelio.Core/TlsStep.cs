@@ -1,8 +1,8 @@
 namespace Norlelio.Core;
 
 /// <summary>
-/// Handshake stage this IP's connection reached before the verdict
-/// (ADR-50); TCP stays the url-prefixed step label. The ISP signature
+/// Handshake stage this IP's connection reached before the verdict;
+/// TCP stays the url-prefixed step label. The ISP signature
 /// — TCP lands, TLS first read stalls (hello dropped) — is
 /// <see cref="Stalled"/>: any RST-class failure is
 /// <see cref="Reset"/>, everything else <see cref="Failed"/>.

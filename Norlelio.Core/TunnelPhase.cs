@@ -1,8 +1,8 @@
 namespace Norlelio.Core;
 
 /// <summary>
-/// The visual register as a phase: ADR-20's four-color system folded to
-/// three (ADR-48). The orange port is one hue, so by contract it earns
+/// The visual register as a phase: a four-color system folded to
+/// three. The orange port is one hue, so by contract it earns
 /// exactly one rung — the visible one — and the tunnel keeps working
 /// through the host's incubation window.
 /// </summary>

@@ -1,6 +1,6 @@
 namespace Norlelio.Core;
 
-/// <summary>VPN connection status (ADR-20).</summary>
+/// <summary>VPN connection status.</summary>
 public enum VpnStatus
 {
     /// <summary>
@@ -11,8 +11,8 @@ public enum VpnStatus
     Connected,
 
     /// <summary>
-    /// Reachable but combat-loaded, or flapping inside the incubation window
-    /// (ADR-53): the host shows orange WITHOUT abandoning the tunnel.
+    /// Reachable but combat-loaded, or flapping inside the incubation window:
+    /// the host shows orange WITHOUT abandoning the tunnel.
     /// </summary>
     Unstable,
 

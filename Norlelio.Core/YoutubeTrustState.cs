@@ -1,6 +1,6 @@
 namespace Norlelio.Core;
 
-/// <summary>The three-state verdict of the YouTube trust indicator (ADR-24).</summary>
+/// <summary>The three-state verdict of the YouTube trust indicator.</summary>
 public enum YoutubeTrustState
 {
     /// <summary>http 204 from generate_204, no certificate-modifying proxy.</summary>

@@ -2,7 +2,7 @@ namespace Norlelio.Core.L10n;
 
 /// <summary>
 /// Persisted language preference: the bare code (<c>en</c>, <c>ru</c>) or
-/// <see cref="System"/> for «as in the system» (ADR-168). Android: <c>L10n.kt</c>.
+/// <see cref="System"/> for «as in the system». Android: <c>L10n.kt</c>.
 /// </summary>
 public interface ILanguageStore
 {
@@ -12,7 +12,7 @@ public interface ILanguageStore
     /// <summary>
     /// The system's UI-language list, most preferred first — a capability, not
     /// a preference source: the preference is written solely from an explicit
-    /// click (ADR-168). Empty where the host cannot ask the system.
+    /// click. Empty where the host cannot ask the system.
     /// </summary>
     IReadOnlyList<string> SystemLanguages { get; }
 }
