@@ -12,9 +12,9 @@ namespace Norlelio.App;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_1
+    private partial class ListTemplates
     {
-        public static object Build_8(IServiceProvider serviceProvider)
+        public static Button BuildNodeRow()
         {
             // Each server row is one Button, so the whole row is the click target. The "nodeRow"
             // class is how styles reach it.
@@ -144,7 +144,7 @@ public partial class MainWindow : Window
             return row;
         }
 
-        public static object Build_9(IServiceProvider serviceProvider)
+        public static WrapPanel BuildLanguagePanel()
         {
             var panel = new WrapPanel();
             // Template priority: a local value on the panel still overrides this alignment.
@@ -152,7 +152,7 @@ public partial class MainWindow : Window
             return panel;
         }
 
-        public static object Build_10(IServiceProvider serviceProvider)
+        public static Button BuildLanguageLink()
         {
             var button = new Button
             {

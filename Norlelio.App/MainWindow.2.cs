@@ -11,14 +11,14 @@ namespace Norlelio.App;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_1
+    private partial class ListTemplates
     {
         /// <summary>
         /// Builds one saved-account row. The row's DataContext is the account item, which must
         /// expose Badge, Display, DetailText, IsActive and CanForget. The enclosing
         /// ItemsControl's DataContext supplies the commands.
         /// </summary>
-        public static object Build_7(System.IServiceProvider serviceProvider)
+        public static Grid BuildAccountRow()
         {
             Grid root = new Grid();
             // The star column takes the remaining width for the row button. The Auto column fits

@@ -23,11 +23,11 @@ public partial class MainWindow : Window
         // The builders below are the item templates of the lists in MainWindow.axaml. The bubble
         // builder looks the converter up, so it is in place before any list realises.
         Resources["EmptyToGone"] = CreateEmptyToGoneConverter(null!);
-        PictureList.ItemTemplate = new FuncDataTemplate<PendingPicture>((_, _) => (Control)XamlClosure_1.Build_6(null!));
-        AccountList.ItemTemplate = new FuncDataTemplate<AccountOption>((_, _) => (Control)XamlClosure_1.Build_7(null!));
-        NodeList.ItemTemplate = new FuncDataTemplate<NodeOption>((_, _) => (Control)XamlClosure_1.Build_8(null!));
-        LanguageList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_1.Build_9(null!));
-        LanguageList.ItemTemplate = new FuncDataTemplate<LanguageOption>((_, _) => (Control)XamlClosure_1.Build_10(null!));
+        PictureList.ItemTemplate = new FuncDataTemplate<PendingPicture>((_, _) => ListTemplates.BuildPictureCard());
+        AccountList.ItemTemplate = new FuncDataTemplate<AccountOption>((_, _) => ListTemplates.BuildAccountRow());
+        NodeList.ItemTemplate = new FuncDataTemplate<NodeOption>((_, _) => ListTemplates.BuildNodeRow());
+        LanguageList.ItemsPanel = new FuncTemplate<Panel?>(() => ListTemplates.BuildLanguagePanel());
+        LanguageList.ItemTemplate = new FuncDataTemplate<LanguageOption>((_, _) => ListTemplates.BuildLanguageLink());
         SupportList.ItemTemplate = new FuncDataTemplate<SupportRow>((_, _) => BuildMessageBubble());
     }
 

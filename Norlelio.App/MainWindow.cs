@@ -10,13 +10,13 @@ namespace Norlelio.App
 {
     public partial class MainWindow : Window
     {
-        private partial class XamlClosure_1
+        private partial class ListTemplates
         {
             /// <summary>
             /// Builds one picture card; its DataContext is a single attached picture, which
             /// supplies Image, HasImage, ShowNoPreview, Name, Size and RemoveHint.
             /// </summary>
-            public static object Build_6(IServiceProvider serviceProvider)
+            public static Border BuildPictureCard()
             {
                 var card = new Border
                 {
