@@ -5,7 +5,6 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Window = Avalonia.Controls.Window;
 
 namespace Norlelio.App;
 
