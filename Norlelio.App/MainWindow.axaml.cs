@@ -13,7 +13,7 @@ using Norlelio.App.ViewModels;
 namespace Norlelio.App;
 
 /// <summary>
-/// Chat client window. Message bubbles and their attachment tiles are built here.
+/// The client window. Support-chat message bubbles and their attachment tiles are built here.
 /// </summary>
 public partial class MainWindow : Window
 {
