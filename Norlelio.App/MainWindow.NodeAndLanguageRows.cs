@@ -42,11 +42,11 @@ public partial class MainWindow : Window
             });
             grid.ColumnDefinitions.Add(new ColumnDefinition()
             {
-                Width = new GridLength(0, GridUnitType.Auto)
+                Width = GridLength.Auto
             });
             grid.ColumnDefinitions.Add(new ColumnDefinition()
             {
-                Width = new GridLength(0, GridUnitType.Auto)
+                Width = GridLength.Auto
             });
 
             // Flag and badge share column 0 and are shown only by HasFlag and HasBadge. If both
