@@ -992,7 +992,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                 var info = new FileInfo(path);
                 // 2 × 1024 × 1024 = 2,097,152 bytes. A larger file is skipped and the next one is
                 // still tried.
-                if (info.Length > 2 * 1024 * 1024)
+                if (info.Length > SupportAttachments.MaxImageBytes)
                 {
                     SupportError = L.Get("support.attach.too_large");
                     continue;
@@ -1103,7 +1103,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         if (device is { Count: > 0 }) sent.Insert(0, device[0]);
         // At most three go. With the bundle in front, a draft of three pictures sends the bundle
         // and the first two. An empty list is sent as null.
-        var attachments = sent.Count > 0 ? sent.Take(3).ToArray() : null;
+        var attachments = sent.Count > 0 ? sent.Take(SupportAttachments.MaxPerMessage).ToArray() : null;
         await _account.SendSupportAsync(
             text,
             technical,
