@@ -1672,21 +1672,21 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     {
         // Process.Start can return null when the link is handed to an already running process,
         // hence the null-conditional dispose.
-        var info = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
+        var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
             await _account.GetPayLinkAsync()) { UseShellExecute = true });
         // The next tick refreshes the account, so a payment shows without waiting two minutes.
         try { RefreshSoon(); }
-        finally { info?.Dispose(); }
+        finally { process?.Dispose(); }
     }
 
     private async Task OpenCabinetAsync()
     {
-        var info = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
+        var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
             await _account.GetCabinetLinkAsync()) { UseShellExecute = true });
         // Refreshed at once as well: whatever changed in the cabinet is
         // worth seeing without waiting for the next poll.
         try { RefreshSoon(); }
-        finally { info?.Dispose(); }
+        finally { process?.Dispose(); }
     }
 
     private Task OpenPrivacyAsync()
@@ -2214,11 +2214,11 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         var delay = ServiceLossResume.NextDelay(errorType, _droppedWhileUp, _stopAsked, _serviceResumeAttempts);
         // No delay means the policy has given up, or the user asked to stop. Attempts restart from
         // zero and the caller shows the error instead.
-        if (delay is not { } ok) { _serviceResumeAttempts = 0; return false; }
+        if (delay is not { } nextDelay) { _serviceResumeAttempts = 0; return false; }
 
         _serviceResumeScheduled = true;
         // Fire-and-forget: the wait must not stall the synchronous poll.
-        _ = ResumeAfterServiceLossAsync(ok);
+        _ = ResumeAfterServiceLossAsync(nextDelay);
         return true;
     }
 
