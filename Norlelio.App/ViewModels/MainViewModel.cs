@@ -724,7 +724,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         };
         set
         {
-            // Only an Available state accepts a change, and the same value is ignored.
+            // Only a Free state accepts a change, and the same value is ignored.
             if (MaskingState != MaskingState.Free || _vpn.Masking == value) return;
             _vpn.Masking = value;
             OnPropertyChanged();
@@ -1800,7 +1800,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             // Bumping the generation discards the answer of any lookup still in flight for the old
             // state, even when no new lookup starts below.
             _addressGeneration++;
-            // Only settled states are asked. In Connecting or Degraded the row stays empty, and
+            // Only settled states are asked. In the other states the row stays empty, and
             // the retry near the end of Poll asks once the tunnel settles.
             if (tunnel is VpnStatus.Disconnected or VpnStatus.Connected)
                 _ = RefreshPublicAddressAsync();
