@@ -1135,7 +1135,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             new("действия приложения", AppJournal.Current.Path ?? string.Empty),
         };
         logs.AddRange(_vpn.ServiceLogs);
-        return [Diagnostics.LogAttachment(technical, logs, 65536, network)];
+        return [Diagnostics.LogAttachment(technical, logs, LogTail.DefaultBudget, network)];
     }
 
     private static string AppVersion => Norlelio.Core.AppVersion.Current;
