@@ -1,14 +1,14 @@
 namespace Norlelio.Core;
 
 /// <summary>
-///     The plan-strip states (ADR-20 free-tier amendment):
+///     The plan-strip states:
 ///     - <c>Paid</c> — paid mode, the normal auto-renew strip.
 ///     - <c>Free</c> — free-tier mode (connect without a subscription, MCC).
-///     - <c>FreeExhausted</c> — the free window ran out (ADR-51): the operator
+///     - <c>FreeExhausted</c> — the free window ran out: the operator
 ///     answered <c>Free</c> while its own timer is still running, so the
 ///     connection froze and the strip names it honestly without the
 ///     pay-button chrome.
-///     - <c>FreeUnmetered</c> — «Свободно» (ADR-29): self-provisioned node, the
+///     - <c>FreeUnmetered</c> — «Свободно»: self-provisioned node, the
 ///     operator deliberately runs its timer to 0; the strip says
 ///     «Без ограничений» instead of the frozen-counter render.
 ///     - <c>Loading</c> — the first <c>/api/subscription</c> answer has not come.

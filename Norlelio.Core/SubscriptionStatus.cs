@@ -2,7 +2,7 @@ namespace Norlelio.Core;
 
 /// <summary>
 ///     Plan status word from <c>GET /api/subscription</c>. Unknown wire
-///     values fold to <c>None</c> (ADR-15: no breaking changes).
+///     values fold to <c>None</c> (no breaking changes).
 /// </summary>
 public enum SubscriptionStatus
 {
