@@ -1,14 +1,14 @@
 namespace Norlelio.Core;
 
-/// <summary>How a country flag image was cut to fit its 36×36 icon slot.</summary>
+/// <summary>How a country flag is drawn: as stripes in one direction, or as a Nordic cross.</summary>
 public enum FlagKind
 {
-    /// <summary>Ratio above 1.26:1 — trimmed to a 36-wide top band.</summary>
+    /// <summary>Stripes stacked from top to bottom.</summary>
     Horizontal,
 
-    /// <summary>Ratio below 1:1.26 — trimmed to a 36-tall left strip.</summary>
+    /// <summary>Stripes side by side from left to right.</summary>
     Vertical,
 
-    /// <summary>Near-square — fitted and centered, background side trimmed.</summary>
+    /// <summary>A cross set towards the hoist: the second colour on the first, an inner one narrower on top.</summary>
     NordicCross,
 }

@@ -1,14 +1,13 @@
 namespace Norlelio.Core;
 
 /// <summary>
-/// Hour-guard event fired once when the account crosses a limit boundary:
-/// the ACTIVE window opens on the 30-minute threshold, or the account hits
-/// its limit ("stop"). Android <c>AccountRepository.GuardStep</c>.
+/// What the DNS guard does next, as <see cref="DnsGuardPolicy.NextGuardStep"/> decides:
+/// raise its block (Start), lift it (Stop), or leave it as it is (None).
 /// </summary>
 public enum GuardStep
 {
     /// <summary>
-    /// This is the default value, so an unset step fires nothing.
+    /// This is the default value, so an unset step changes nothing.
     /// </summary>
     None,
     Start,

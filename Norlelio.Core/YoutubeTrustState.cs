@@ -3,12 +3,12 @@ namespace Norlelio.Core;
 /// <summary>The three-state verdict of the YouTube trust indicator.</summary>
 public enum YoutubeTrustState
 {
-    /// <summary>http 204 from generate_204, no certificate-modifying proxy.</summary>
+    /// <summary>The TLS handshake with the cage completed: this computer accepts its certificate.</summary>
     Trusted,
 
-    /// <summary>Reachable, but a provider proxy vouches for the certificates.</summary>
+    /// <summary>The cage answered with a certificate this computer does not accept.</summary>
     NotTrusted,
 
-    /// <summary>Not reachable at all — neither endpoint answered in time.</summary>
+    /// <summary>Not reachable at all — the cage did not answer in time.</summary>
     Unreachable,
 }
